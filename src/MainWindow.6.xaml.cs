@@ -70,7 +70,7 @@ namespace MeldeZa.Wpf
             try
             {
                 var ui = await Task.Run(() => _api.UserInfo());
-                var ov = await Task.Run(() => _api.XunleiOverview());
+                var ov = await Task.Run(() => _api.AccountOverview());
                 string label = "", levelType = "";
                 if (ui != null && ui.Success && ui.Data != null)
                 {
