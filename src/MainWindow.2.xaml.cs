@@ -42,7 +42,7 @@ namespace MeldeZa.Wpf
         private async void MenuFolderDownload_Click(object sender, RoutedEventArgs e)
         {
             var item = ActiveList.SelectedItem as FileItem;
-            if (item == null || !item.IsFolder) return;
+            if (item == null || !item.IsDir) return;
 
             string localRoot;
             if (HasDefaultDir())
@@ -74,7 +74,7 @@ namespace MeldeZa.Wpf
             string url, password;
             // Only a single folder selection gets a dedicated folder share. Any other selection,
             // including one file, goes through the batch share.
-            if (picked.Count == 1 && picked[0].IsFolder)
+            if (picked.Count == 1 && picked[0].IsDir)
             {
                 // 单个文件夹：用它自己的链接，打开即见其内容
                 var data = await RunApiAsync(new Func<ApiResult>(() => _api.CreateFolderShare(picked[0].Id)));
@@ -295,7 +295,7 @@ namespace MeldeZa.Wpf
         {
             var src = GetSelection();
             if (src.Count != 1) { ShowToast(Lang.T("Copy.SelectOne", "请先选中一个文件夹")); return; }
-            if (!src[0].IsFolder) { ShowToast(Lang.T("Paste.NotFolder", "只能仿制文件夹（不能仿制文件）")); return; }
+            if (!src[0].IsDir) { ShowToast(Lang.T("Paste.NotFolder", "只能仿制文件夹（不能仿制文件）")); return; }
 
             string srcName = src[0].Name;
 
@@ -348,7 +348,7 @@ namespace MeldeZa.Wpf
             if (System.Windows.MessageBox.Show(this, Lang.T("Msg.ConfirmCancelShare", "确定要取消所选内容的分享吗？"), Lang.T("Dlg.Share", "分享"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetBusy(true);
             int cancelledFolder = 0, cancelledFile = 0;
-            foreach (var it in picked.Where(i => i.IsFolder))
+            foreach (var it in picked.Where(i => i.IsDir))
             {
                 SetStatus(Lang.T("M.Cancelling", "正在取消") + it.Name);
                 var cr = await Task.Run(() => _api.CancelFolderShare(it.Id, it.FolderShareId));
@@ -356,7 +356,7 @@ namespace MeldeZa.Wpf
                 // immediately and are not counted.
                 if (cr != null && cr.Success) { cancelledFolder++; System.Threading.Thread.Sleep(300); }
             }
-            var files = picked.Where(i => !i.IsFolder).ToList();
+            var files = picked.Where(i => !i.IsDir).ToList();
             if (files.Count > 0)
             {
                 var cr = await Task.Run(() => _api.CancelShare(files));

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Windows.Storage;
 using IOPath = System.IO.Path;
 
 namespace MeldeZa.Wpf

@@ -153,7 +153,7 @@ namespace MeldeZa.Wpf
         }
         void AboutButton_Click(object s, RoutedEventArgs e)
         {
-            var d = new AboutDialog(this);
+            var d = new AboutDialog { Owner = this };
             // 窗口加载后自动开始检查更新
             d.Loaded += (a, b) => d.StartUpdateCheck();
             d.ShowDialog();

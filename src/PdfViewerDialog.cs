@@ -167,7 +167,7 @@ namespace MeldeZa.Wpf
             // 先查本地缓存（避免重复下载）
             try
             {
-                string cached = ImageCache.TryGet(item.Id, item.Time, ".pdf");
+                string cached = ImageCache.TryGet(item.Id, item.Time, "pdf");
                 if (!string.IsNullOrEmpty(cached))
                 {
                     Log.Write("pdf cache hit: " + item.Name);
@@ -188,7 +188,7 @@ namespace MeldeZa.Wpf
                     // Only non-empty downloads are cached, so an empty response is never stored
                     // and will be fetched again next time.
                     if (bytes != null && bytes.Length > 0)
-                        ImageCache.Put(item.Id, item.Time, ".pdf", bytes);
+                        ImageCache.Put(item.Id, item.Time, "pdf", bytes);
                     return bytes;
                 }
             }
