@@ -68,7 +68,7 @@ namespace MeldeZa.Wpf
             CheckButton.Content = Lang.T("About.Checking", "检查中…");
             UpdateBox.Visibility = Visibility.Visible;
             UpdateTitle.Text = Lang.T("About.CheckingTitle", "正在检查更新…");
-            UpdateBody.Text = "https://pan.example/client/latest.json";
+            UpdateBody.Text = UpdateChecker.LatestUrl;
             DownloadButton.Visibility = Visibility.Collapsed;
 
             // The await resumes on the UI thread, so the control updates below need no

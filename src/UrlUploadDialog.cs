@@ -26,6 +26,7 @@ namespace MeldeZa.Wpf
 
             _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
             _timer.Tick += delegate { PollStatus(); };
+            Closed += delegate { _timer.Stop(); };
         }
 
         private void Start_Click(object sender, RoutedEventArgs e)
