@@ -110,7 +110,7 @@ public partial class MainWindow
             // Only the single focused item is cancelled, even when more are selected.
             if (ActiveList.SelectedItem is not FileItem it) return;
             if (MessageBox.Show(Lang.T("D.CancelShare", "取消这个分享链接？取消后链接立即失效。"), "确认", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes) return;
-            SetStatus(Lang.T("M.Cancelling", "正在取消分享..."));
+            SetStatus(Lang.T("M.Cancelling", "正在取消") + it.Name);
             var r = await Task.Run(() => _api.ShareDelete(it.Id));
             if (!r.Success) { MessageBox.Show(r.Message, "取消失败"); return; }
             // Lang.T is nested so the toast falls back to the short cancelled text when

@@ -53,7 +53,7 @@ public partial class MainWindow
             // No try here: an exception from BulkRestore escapes this async void handler instead
             // of being shown in a dialog.
             if (!r.Success) { MessageBox.Show(r.Message, "恢复失败"); return; }
-            SetStatus(Lang.T("M.RestoredN", "已恢复 ") + items.Count + " 项"); LoadView(); RefreshQuotaSoon();
+            SetStatus(string.Format(Lang.T("M.RestoredN", "已恢复 {0} 项"), items.Count)); LoadView(); RefreshQuotaSoon();
         }
 
         private async void Purge_Click(object sender, RoutedEventArgs e)

@@ -48,7 +48,7 @@ namespace MeldeZa.Wpf
                 try { UpdateSortIndicators(); } catch { }
                 try { RenderCrumbs(); } catch { }
                 try { RecomputeTypeLabels(); } catch { }
-                try { Title = _demo ? Lang.T("App.Title", "晴空网盘") + " [DEMO]" : Lang.T("App.Title", "晴空网盘"); } catch { }
+                try { Title = _demo ? Lang.T("App.Title", "飘雪网盘") + " [DEMO]" : Lang.T("App.Title", "飘雪网盘"); } catch { }
                 try { UpdateEmptyState(); } catch { }
                 try { UpdateTotalCount(); } catch { }
                 try { RefreshTransferTab(true); } catch { }
@@ -144,7 +144,7 @@ namespace MeldeZa.Wpf
             if (pending > 0)
             {
                 OpenTransferPanel();
-                ShowToast(Lang.T("M.RestoredN", Lang.T("M.RestoredN", "已恢复 ")) + pending + " 个未完成任务，点「全部开始」继续");
+                ShowToast(string.Format(Lang.T("M.RestoredTasks", "已恢复 {0} 个未完成任务，点「全部开始」继续"), pending));
             }
             // The simulation switches take effect only in demo mode and are matched as whole
             // arguments.

@@ -151,7 +151,7 @@ namespace MeldeZa.Wpf
                 // also switches the transfer panel to its tab.
                 int restored = _transfers.RestoreState();
                 int unfinished = 0; foreach (TransferItem ti in _transfers.Items) { if (!ti.IsDone) unfinished++; }
-                if (unfinished > 0) { OpenTransferPanel(); ShowToast(Lang.T("M.RestoredN", Lang.T("M.RestoredN", "已恢复 ")) + unfinished + " 个未完成任务，点「全部开始」继续"); }
+                if (unfinished > 0) { OpenTransferPanel(); ShowToast(string.Format(Lang.T("M.RestoredTasks", "已恢复 {0} 个未完成任务，点「全部开始」继续"), unfinished)); }
                 if (_demo && Array.IndexOf(Environment.GetCommandLineArgs(), "--sim-move") >= 0) Dispatcher.BeginInvoke(new Action(() => new MoveDialog(_api) { Owner = this }.ShowDialog()));
                 if (_demo && Array.IndexOf(Environment.GetCommandLineArgs(), "--sim-folder") >= 0) _transfers.AddFolderDownload("200", "演示目录_1", Path.Combine(Path.GetTempPath(), "pxp-demo"));
                 if (_demo && Array.IndexOf(Environment.GetCommandLineArgs(), "--sim-upload") >= 0) _transfers.AddSimulated("demo-upload.bin");

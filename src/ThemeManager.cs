@@ -116,7 +116,7 @@ namespace MeldeZa.Wpf
                 if (File.Exists(SettingsPath))
                 {
                     var ser0 = new JavaScriptSerializer();
-                    d = ser0.DeserializeObject(File.ReadAllText(SettingsPath)) as System.Collections.Generic.Dictionary<string, object>;
+                    try { d = ser0.DeserializeObject(File.ReadAllText(SettingsPath)) as System.Collections.Generic.Dictionary<string, object>; } catch { }
                 }
                 if (d == null) d = new System.Collections.Generic.Dictionary<string, object>();
                 // Reads the existing keys first, so writing one setting keeps the others; an
