@@ -55,7 +55,7 @@ public partial class MainWindow
             {
                 // The call runs off the UI thread; a failed result is rethrown so one catch
                 // handles both API errors and exceptions.
-                var r = await Task.Run(() => _api.Move(mvFiles, mvFolders, dest));
+                var r = await Task.Run(() => _api.BulkMove(mvFiles, mvFolders, dest));
                 if (!r.Success) throw new Exception(r.Message);
                 SetStatus(Lang.T("M.MovedN", "已移动 ") + items.Count + " 项");
                 ShowToast(Lang.T("M.MovedN", "已移动 ") + items.Count + " 项");

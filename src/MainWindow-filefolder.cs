@@ -11,13 +11,14 @@ public partial class MainWindow
     {
         private async void NewFolder_Click(object sender, RoutedEventArgs e)
         {
-            var name = InputDialog.Show(this, "新建文件夹", "文件夹名称：", "");
+            var name = InputDialog.Show(this, Lang.T("Dlg.NewFolder", "新建文件夹"), Lang.T("Dlg.FolderPrompt", "请输入文件夹名称："), Lang.T("Dlg.NewFolderDefault", "新建文件夹"));
             // Cancel and an empty name both return without a request.
             if (string.IsNullOrEmpty(name)) return;
             SetStatus(Lang.T("M.Loading", "正在创建..."));
             // The folder is created under _currentFolder.
             var r = await Task.Run(() => _api.CreateFolder(name, _currentFolder, 0));
             if (!r.Success) { SetStatus(Lang.T("E.Create", "创建失败：") + r.Message); MessageBox.Show(r.Message, "创建失败"); return; }
+            ShowToast(Lang.T("Msg.FolderCreated", "已新建文件夹"));
             SetStatus(Lang.T("M.Created", "已创建")); LoadView();
         }
 

@@ -59,40 +59,6 @@ public partial class MainWindow
             else _ = Dispatcher.InvokeAsync(Apply);
         }
 
-        /// <summary>
-        /// Acts on --transfers, --open-downloads and --offline-wizard; with none of them nothing is
-        /// queued.
-        /// </summary>
-        private void HandleLaunchArgs()
-        {
-            bool wantTransfers = _pendingLaunchArgs.Contains("--transfers");
-            bool wantDownloads = _pendingLaunchArgs.Contains("--open-downloads");
-            bool wantOffline = _pendingLaunchArgs.Contains("--offline-wizard");
-            if (!wantTransfers && !wantDownloads && !wantOffline) return;
-            // Background priority defers the actions until after pending layout and loading work.
-            Dispatcher.BeginInvoke((Action)(() =>
-            {
-                try
-                {
-                    if (wantTransfers) OpenTransferPanel();
-                    if (wantOffline) UrlDownload_Click(null, null);
-                    if (wantDownloads)
-                    {
-                        var dir = Cfg.DownloadDir;
-                        // With no configured download folder, the Downloads folder under the user
-                        // profile is used.
-                        if (string.IsNullOrEmpty(dir))
-                            dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-                        // Explorer is started only for a folder that exists, and the path is
-                        // quoted so spaces survive.
-                        if (System.IO.Directory.Exists(dir))
-                            Process.Start("explorer.exe", "\"" + dir + "\"");
-                    }
-                }
-                catch (Exception syx) { Log.Write("launch args failed: " + syx.Message); }
-            }), System.Windows.Threading.DispatcherPriority.Background);
-        }
-
         private async void AutoSyncTimer_Tick(object? s, EventArgs e)
         {
             await AutoSyncTick();

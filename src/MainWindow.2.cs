@@ -157,56 +157,6 @@ namespace MeldeZa.Wpf
             return items;
         }
 
-        private void ResolveShareNames(List<FileItem> items)
-        {
-            var targets = items.FindAll(delegate (FileItem f) { return f.Id.Length > 0; });
-            if (targets.Count == 0) return;
-            Task.Run(delegate
-            {
-                foreach (var f in targets)
-                {
-                    ApiResult bare;
-                    // The detail call is made first only to learn the share password. pw stays
-                    // empty when it fails, and the file list request is then sent without one.
-                    ApiResult dr = _api.GetShareDetail(f.Id, "", out bare);
-                    string pw = dr.Ok ? PanApi.Str(dr.Data, "password") : "";
-                    ApiResult fr = _api.GetShareFiles(f.Id, pw);
-                    if (fr.Ok && fr.Data != null)
-                    {
-                        var flist = PanApi.List(fr.Data, "list");
-                        if (flist != null && flist.Count > 0)
-                        {
-                            var d = flist[0] as Dictionary<string, object>;
-                            if (d != null)
-                            {
-                                string fn = PanApi.Str(d, "filename");
-                                if (!string.IsNullOrEmpty(fn))
-                                {
-                                    string capName = fn;
-                                    // Results come from a worker thread, so each rename is posted
-                                    // to the UI dispatcher. capName is a per-iteration copy for
-                                    // the closure.
-                                    Dispatcher.BeginInvoke(new Action(delegate { f.Name = capName; }));
-                                }
-                            }
-                        }
-                    }
-                    else
-                    {
-                        // On failure the item is looked up again in _all by id on the UI thread,
-                        // so the message lands on whatever item currently holds that id. An id of
-                        // "0" is never marked as failed.
-                        string zero = f.Id;
-                        Dispatcher.BeginInvoke(new Action(delegate
-                        {
-                            var cur = _all.Find(delegate (FileItem x) { return x.Id == zero; });
-                            if (cur != null && zero != "0") cur.Name = Lang.T("Share.Fail", "（解析失败）") + Lang.T("Share.ResolveHint", "，前往分享页查看");
-                        }));
-                    }
-                }
-            });
-        }
-
         private void UpdatePaging(ApiResult r)
         {
             var data = r.Data;

@@ -66,121 +66,8 @@ namespace MeldeZa.Wpf
             SetStatus(Lang.T("M.QueuedFolder", "已加入下载队列（文件夹）："));
         }
 
-        private async void MenuShare_Click(object sender, RoutedEventArgs e)
-        {
-            var picked = GetSelection();
-            if (picked.Count == 0) return;
-
-            string url, password;
-            // Only a single folder selection gets a dedicated folder share. Any other selection,
-            // including one file, goes through the batch share.
-            if (picked.Count == 1 && picked[0].IsFolder)
-            {
-                // 单个文件夹：用它自己的链接，打开即见其内容
-                var data = await RunApiAsync(new Func<ApiResult>(() => _api.CreateFolderShare(picked[0].Id)));
-                if (data == null) return;
-                url = PanApi.Str(data, "shareUrl");
-                // 优先官方返回的 shareKey（文件夹分享链接必带），拼成 /f/<key>；
-                // 少数情况下 shareKey 为空就退到 id。
-                var key = PanApi.Str(data, "shareKey");
-                // If shareKey is empty, the id is used instead. The URL is rebuilt only when one
-                // of them is present. Otherwise the server's shareUrl is kept.
-                if (string.IsNullOrEmpty(key)) key = PanApi.Str(data, "id");
-                password = PanApi.Str(data, "extractCode");
-                if (!string.IsNullOrEmpty(key)) url = PanApi.ShareBase + "/f/" + key;
-            }
-            else
-            {
-                List<string> files, folders;
-                SplitSelection(picked, out files, out folders);
-                string shareName = picked.Count == 1
-                    ? picked[0].Name
-                    : Lang.T("Bulk.ShareName", "批量分享");
-                string shareKey, extractCode;
-                var data = await RunApiAsync(new Func<ApiResult>(() =>
-                    _api.CreateBatchShare(folders, files, shareName, 0)));
-                if (data == null) return;
-                // 引擎回的是 shareLinkList[0].url（可能已有 /s/），就地补全再兜底官方拼法
-                url = NormalizeShareUrl(PanApi.Str(data, "shareUrl", "url"));
-                shareKey = PanApi.Str(data, "shareKey", "shareCode");
-                // Three field names are tried in order for the code, and the first non-empty one
-                // is used.
-                extractCode = PanApi.Str(data, "extractCode",
-                    PanApi.Str(data, "passCode", PanApi.Str(data, "accessCode")));
-                // The URL is built from the key only when the server returned no usable URL.
-                if (String.IsNullOrEmpty(url)) url = BuildShareUrl(shareKey);
-                password = extractCode;
-            }
-            // An empty URL from either branch means the share could not be produced, so the user
-            // gets a warning instead of a dialog.
-            if (string.IsNullOrEmpty(url))
-            {
-                System.Windows.MessageBox.Show(Lang.T("M.ShareFailedScope", "创建分享失败（批量分享需要账号支持）"), Lang.T("Dlg.Share", "分享"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                return;
-            }
-            ShowShareDialog(url, password);
-        }
-
-        private async void MenuRename_Click(object sender, RoutedEventArgs e)
-        {
-            var item = ActiveList.SelectedItem as FileItem;
-            if (item == null) return;
-            string name = InputDialog.Show(this, Lang.T("Dlg.Rename", "重命名"), Lang.T("Dlg.RenamePrompt", "请输入新名称："), item.Name);
-            // A cancelled, empty or unchanged name makes no server call.
-            if (string.IsNullOrEmpty(name) || name == item.Name) return;
-            ApiResult r = await DoAsync(() => _api.Rename(item.Id, name));
-            if (r == null) return;
-            ShowToast(Lang.T("D.RenameDone", "重命名成功"));
-            SetStatus(Lang.T("M.RenameDone", "重命名完成"));
-            LoadFolder(CurrentFolder);
-        }
-
-        private async void MenuMove_Click(object sender, RoutedEventArgs e)
-        {
-            var items = GetSelection();
-            if (items.Count == 0) return;
-            // 目标选择器（移动/复制共用）：默认从根目录起，一路进文件夹；
-            // 选中的条目自身与子孙不能当作目标（会被过滤掉），免得意外把东西移进它自己里面。
-            string dest = ShowFolderPicker(items);
-            if (dest == null) return; // 用户取消
-
-            // One handler serves both Copy and Move. The sender decides the wording and which API
-            // call runs.
-            string verb = sender == MenuCopy ? Lang.T("Act.Copy", "复制") : Lang.T("Act.Move", "移动");
-            if (System.Windows.MessageBox.Show(this, verb + " " + items.Count + " " + Lang.T("Unit.ItemCount", "个项目到「") + dest + "」？", verb, MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-
-            SetBusy(true);
-            ApiResult r = sender == MenuCopy
-                ? await Task.Run(() => _api.CopyItems(items, dest))
-                : await Task.Run(() => _api.MoveItems(items, dest));
-            SetBusy(false);
-            if (r == null || !r.Success)
-            {
-                System.Windows.MessageBox.Show(this, (sender == MenuCopy ? Lang.T("M.CopyFailed", "复制失败：") : Lang.T("M.MoveFailed", "移动失败：")) + (r == null ? "" : r.Message), verb, MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            // 处理"重名冲突"：收集未解决项，询问跳过/覆盖/取消
-            var pending = new List<FileItem>();
-            List<object> data = r.Data as List<object>;
-            // The server marks each item it could not place, because of a name clash, with
-            // "choosed" set to "false". Only those entries are collected and sent on to the
-            // conflict prompt. An empty or non-list Data leaves pending empty, and the operation
-            // counts as done.
-            if (data != null) foreach (var o in data) { var d = o as Dictionary<string,object>; if (d != null && PanApi.Str(d, "choosed") == "false") pending.Add(new FileItem(d, false)); }
-            if (pending.Count > 0)
-            {
-                bool resolved = await MoveItemsTo(pending, dest);
-                if (!resolved) return; // 用户取消或处理失败：保持原样
-            }
-
-            ShowToast(sender == MenuCopy ? Lang.T("Msg.Copied", "已复制") : Lang.T("D.MoveDone", "已移动"));
-            SetStatus(verb + Lang.T("M.DoneColon", "完成："));
-            LoadFolder(CurrentFolder);
-        }
-
-        /// <summary>把一批未解决的项移动/复制到 dest；重名冲突时弹窗询问跳过或覆盖。</summary>
-        private async Task<bool> MoveItemsTo(List<FileItem> items, string dest)
+        /// <summary>移动时目标里已有同名的这批项：弹窗询问跳过或覆盖，再按所选重发一次移动。</summary>
+        private async Task<bool> ResolveMoveConflicts(List<FileItem> items, string dest)
         {
             if (items.Count == 0) return true;
             var dlg = new Window
@@ -220,9 +107,11 @@ namespace MeldeZa.Wpf
             // The user's single answer applies to every pending item at once. Skip resends the
             // batch with "SKIP" and Overwrite resends it with "COVER". There is no per-item
             // choice.
+            var files = items.FindAll(f => !f.IsDir).ConvertAll(f => f.Id);
+            var folders = items.FindAll(f => f.IsDir).ConvertAll(f => f.Id);
             ApiResult r = await Task.Run(() => overwrite
-                ? _api.CopyOpts(items, dest, "COVER", null, "")
-                : _api.CopyOpts(items, dest, "SKIP", null, ""));
+                ? _api.BulkMove(files, folders, dest, "COVER")
+                : _api.BulkMove(files, folders, dest, "SKIP"));
             SetBusy(false);
             if (r == null || !r.Success)
             {
@@ -305,9 +194,9 @@ namespace MeldeZa.Wpf
             var items = new List<FileItem>();
             // A pinned folder, when configured, replaces the default root id as the starting
             // listing for the picker. Only the first page of up to 100 entries is fetched.
-            var rootR = _api.List(string.IsNullOrEmpty(Cfg.PinnedFolder) ? "-11" : Cfg.PinnedFolder, 1, 100, 0);
+            var rootR = _api.Listing("folder", 1, 100, string.IsNullOrEmpty(Cfg.PinnedFolder) ? "0" : Cfg.PinnedFolder);
             if (rootR != null && rootR.Success) items = PanApi.ParseItems(rootR);
-            else while (CurrentFolder != null && items.Count == 0) { items = PanApi.ParseItems(_api.List(CurrentFolder, 1, 100, 0)); break; }
+            else while (CurrentFolder != null && items.Count == 0) { items = PanApi.ParseItems(_api.Listing("folder", 1, 100, CurrentFolder)); break; }
             // If both listings came back empty, the picker is seeded with whatever the active list
             // is currently showing.
             var items0 = items.Count > 0 ? items : ActiveList.Items.Cast<FileItem>().ToList();
@@ -351,7 +240,7 @@ namespace MeldeZa.Wpf
             foreach (var it in picked.Where(i => i.IsFolder))
             {
                 SetStatus(Lang.T("M.Cancelling", "正在取消") + it.Name);
-                var cr = await Task.Run(() => _api.CancelFolderShare(it.Id, it.FolderShareId));
+                var cr = await Task.Run(() => _api.ShareDelete(it.Id));
                 // A 300 ms pause follows each successful folder cancellation. Failed ones continue
                 // immediately and are not counted.
                 if (cr != null && cr.Success) { cancelledFolder++; System.Threading.Thread.Sleep(300); }
@@ -359,10 +248,10 @@ namespace MeldeZa.Wpf
             var files = picked.Where(i => !i.IsFolder).ToList();
             if (files.Count > 0)
             {
-                var cr = await Task.Run(() => _api.CancelShare(files));
-                // File shares are cancelled in one call, so either all of the selected files count
-                // or none do.
-                if (cr != null && cr.Success) cancelledFile = files.Count;
+                // Each file share is cancelled by its share id; the files count only when all of
+                // them went through.
+                bool cr = await Task.Run(() => files.All(f => _api.ShareDelete(f.Id).Success));
+                if (cr) cancelledFile = files.Count;
             }
             int total = cancelledFolder + cancelledFile;
             SetStatus(Lang.T("M.ShareCancelled", "分享已取消"));
@@ -379,9 +268,9 @@ namespace MeldeZa.Wpf
             if (picked.Count == 0) return;
             if (System.Windows.MessageBox.Show(this, Lang.T("Msg.ConfirmDelete", "确定删除所选项目吗？"), Lang.T("Dlg.Delete", "删除"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetBusy(true);
-            List<string> ids = new List<string>();
-            foreach (var it in picked) ids.Add(it.Id);
-            ApiResult r = await Task.Run(() => _api.Trash(ids));
+            List<string> ids = new List<string>(), dirIds = new List<string>();
+            foreach (var it in picked) (it.IsDir ? dirIds : ids).Add(it.Id);
+            ApiResult r = await Task.Run(() => _api.BulkTrash(ids, dirIds));
             SetBusy(false);
             if (r == null || !r.Success) { System.Windows.MessageBox.Show(this, Lang.T("M.DeleteFailed", "删除失败：") + (r == null ? "" : r.Message), Lang.T("Dlg.Delete", "删除"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             ShowToast(Lang.T("Msg.Deleted", "已删除"));
@@ -393,14 +282,15 @@ namespace MeldeZa.Wpf
         {
             var picked = GetSelection();
             if (picked.Count == 0) return;
-            // 默认直接还原到 Cfg.DownloadDir，文件夹会保留自己的名字与结构
-            string dest = Cfg.DownloadDir;
+            // 还原回它原来的文件夹（原文件夹已不在时回到根目录），文件夹会保留自己的名字与结构
             if (System.Windows.MessageBox.Show(this,
-                Lang.T("Msg.ConfirmRestore", "确定要还原所选项目吗？\n默认还原到：") + dest + Lang.T("Msg.ConfirmRestoreSuffix", "（文件夹会保留原名与结构）"),
+                Lang.T("Msg.ConfirmRestore", "确定要还原所选项目吗？\n还原到原来的文件夹") + Lang.T("Msg.ConfirmRestoreSuffix", "（文件夹会保留原名与结构）"),
                 Lang.T("Dlg.Restore", "还原"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetBusy(true);
-            var ids = picked.Select(it => it.Id).ToList();
-            var results = await Task.Run(() => _api.RestoreItems(ids, dest));
+            // One restore call per item, so each result is tallied on its own.
+            var results = await Task.Run(() => picked.Select(it => it.IsDir
+                ? _api.BulkRestore(null, new List<string> { it.Id })
+                : _api.BulkRestore(new List<string> { it.Id }, null)).ToList());
             SetBusy(false);
             int ok = 0, fail = 0;
             // One result comes back per id, and each is tallied on its own, so a partial restore
@@ -416,26 +306,13 @@ namespace MeldeZa.Wpf
             if (picked.Count == 0) return;
             if (System.Windows.MessageBox.Show(this, Lang.T("Msg.ConfirmPurge", "确定要彻底删除所选项目吗？此操作不可恢复。"), Lang.T("Dlg.Purge", "删除"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetBusy(true);
-            List<string> ids = new List<string>();
-            foreach (var it in picked) ids.Add(it.Id);
-            ApiResult r = await Task.Run(() => _api.TrashDelete(ids));
+            List<string> ids = new List<string>(), dirIds = new List<string>();
+            foreach (var it in picked) (it.IsDir ? dirIds : ids).Add(it.Id);
+            ApiResult r = await Task.Run(() => _api.BulkDelete(ids, dirIds));
             SetBusy(false);
             if (r == null || !r.Success) { System.Windows.MessageBox.Show(this, Lang.T("M.PurgeFailed", "删除失败：") + (r == null ? "" : r.Message), Lang.T("Dlg.Delete", "删除"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             ShowToast(Lang.T("Msg.Deleted", "已删除"));
             SetStatus(Lang.T("M.DeletedN", "已删除 ") + picked.Count);
-            LoadFolder(CurrentFolder);
-        }
-
-        private async void NewFolder_Click(object sender, RoutedEventArgs e)
-        {
-            // Without a current folder there is no parent to create under, so nothing is asked.
-            if (CurrentFolder == null) return;
-            string name = InputDialog.Show(this, Lang.T("Dlg.NewFolder", "新建文件夹"), Lang.T("Dlg.FolderPrompt", "请输入文件夹名称："), Lang.T("Dlg.NewFolderDefault", "新建文件夹"));
-            if (string.IsNullOrEmpty(name)) return;
-            ApiResult r = await DoAsync(() => _api.CreateFolder(name, CurrentFolder, 0));
-            if (r == null) return;
-            ShowToast(Lang.T("Msg.FolderCreated", "已新建文件夹"));
-            SetStatus(Lang.T("Msg.FolderCreated", "已新建文件夹"));
             LoadFolder(CurrentFolder);
         }
 
@@ -604,17 +481,18 @@ namespace MeldeZa.Wpf
                     new Action(() =>
                     {
                         if (wantTransfers) OpenTransferPanel();
-                        if (wantOffline) OpenOfflineDownload();
+                        if (wantOffline) UrlDownload_Click(null, null);
                         if (wantDownloads)
                         {
-                            if (!string.IsNullOrEmpty(Cfg.DownloadDir))
-                            {
-                                // ShellExecuteW returns a value of 32 or less on failure, which is
-                                // treated here as a missing folder. The final 1 is the normal
-                                // show-window command.
-                                int code = Native.ShellExecuteW(IntPtr.Zero, "open", Cfg.DownloadDir, null, null, 1);
-                                if (code <= 32) ShowToast(Lang.T("Msg.OpenDownloadFailed", "下载目录不存在：") + Cfg.DownloadDir);
-                            }
+                            var dir = Cfg.DownloadDir;
+                            // With no configured download folder, the Downloads folder under the user
+                            // profile is used.
+                            if (string.IsNullOrEmpty(dir))
+                                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                            // Explorer is started only for a folder that exists, and the path is
+                            // quoted so spaces survive.
+                            if (Directory.Exists(dir)) Process.Start("explorer.exe", "\"" + dir + "\"");
+                            else ShowToast(Lang.T("Msg.OpenDownloadFailed", "下载目录不存在：") + dir);
                         }
                     }),
                     DispatcherPriority.ApplicationIdle);

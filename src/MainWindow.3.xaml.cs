@@ -105,11 +105,9 @@ namespace MeldeZa.Wpf
         {
             if (Ui.Confirm(this, Lang.T("Recycle.Hint", "回收站里的文件无法恢复，确定要清空回收站吗？"), Lang.T("Recycle.Clear", "清空回收站")) != Ui.Ok) return;
             SetStatus(Lang.T("Recycle.Clearing", "正在清空回收站…"));
-            // The clear call is sent twice with the same page 1 and size 200 arguments; the first
-            // error skips the second call and is shown as an information box, and the view is
-            // reloaded either way.
-            try { await Api.Post("File.clearRecycleList", new { page = 1, page_size = 200 }); await Api.Post("File.clearRecycleList", new { page = 1, page_size = 200 }); }
-            catch (Exception ex) { MessageBox.Show(this, OurApi.UserMessage(ex), Lang.T("MB.msg", "提示"), MessageBoxButton.OK, MessageBoxImage.Information); }
+            // A failure is shown as an information box, and the view is reloaded either way.
+            var r = await System.Threading.Tasks.Task.Run(() => _api.RecycleBinEmpty());
+            if (!r.Success) MessageBox.Show(this, r.Message, Lang.T("MB.msg", "提示"), MessageBoxButton.OK, MessageBoxImage.Information);
             SetStatus("");
             _page = 1;
             LoadView();

@@ -163,7 +163,7 @@ namespace MeldeZa.Wpf
 
         private ApiResult FetchShareList()
         {
-            return _api.ShareList();
+            return _api.MyShare();
         }
 
         private ApiResult FetchSearchListing()
@@ -188,27 +188,27 @@ namespace MeldeZa.Wpf
 
         private ApiResult FetchAccountPackage()
         {
-            return _api.AccountPackage();
+            return _api.AccountOverview();
         }
 
         private ApiResult FetchAccountInfo()
         {
-            return _api.AccountInfo();
+            return _api.UserInfo();
         }
 
         private ApiResult FetchAccountUsage()
         {
-            return _api.AccountUsage();
+            return _api.UserInfo();
         }
 
         private ApiResult DisableTokenCall()
         {
-            return _api.DisableToken();
+            return _api.Logout();
         }
 
         private ApiResult PurgeTrashCall()
         {
-            return _api.PurgeTrash();
+            return _api.RecycleBinEmpty();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace MeldeZa.Wpf
                 if (_listingType == "folder")
                 {
                     r = _demo ? Mock(DemoJson("folder", 1, 1000))
-                              : await Task.Run(() => _api.List(_currentFolder, _allSort, 1, 10000, _currentFolderIsCommon));
+                              : await Task.Run(() => _api.Listing("folder", 1, 10000, _currentFolder));
                     // Falls back to the root only once per failure streak and only when deeper
                     // than the root, so a failing root listing cannot recurse forever; the flag is
                     // cleared after the next successful folder listing.
@@ -67,8 +67,9 @@ namespace MeldeZa.Wpf
                 else
                 {
                     r = _demo ? Mock(DemoJson(_listingType, _page, _pageSize)) :
-                        _listingType == "search" ? await Task.Run(() => _api.Search(_page, _pageSize)) :
-                        await Task.Run(() => _api.Recent(_page, _pageSize));
+                        _listingType == "search" ? await Task.Run(() => _api.Listing("search", _page, _pageSize, null, _searchTerm)) :
+                        _listingType == "trash" ? await Task.Run(() => _api.Listing("trash", _page, _pageSize, null)) :
+                        await Task.Run(() => _api.Listing("recent", _page, _pageSize, null));
                     if (!r.Success) { SetStatus(ErrorText(r.Message)); ApplyFilter(); if (r.Message.IndexOf("access_token", StringComparison.OrdinalIgnoreCase) >= 0) ReLogin(); return; }
                     Render(r); UpdatePaging(r); if (_listingType == "recent") _folderSig = Sig(r.Raw); UpdateTotalCount();
                 }
@@ -118,6 +119,7 @@ namespace MeldeZa.Wpf
                                     // a size of zero or one that fails to parse shows as "—".
                                     Dispatcher.BeginInvoke((Action)(() => { it.Name = string.IsNullOrEmpty(nm) ? it.Name : nm; it.SizeText = sz > 0 ? Human(sz) : "—"; }));
                                 }
+                                else MarkShareUnresolved(it);
                             }
                             else if (!string.IsNullOrEmpty(it.ShareFolderId))
                             {
@@ -127,6 +129,7 @@ namespace MeldeZa.Wpf
                                     string nm = PanApi.Str(r.Data, "folderName");
                                     Dispatcher.BeginInvoke((Action)(() => { it.Name = string.IsNullOrEmpty(nm) ? it.Name : nm; }));
                                 }
+                                else MarkShareUnresolved(it);
                             }
                         }
                         catch (Exception ex) { Log.Write("share name resolve failed: " + ex.Message); }
@@ -134,6 +137,12 @@ namespace MeldeZa.Wpf
                     });
                 }
             });
+        }
+
+        // A share whose item can't be looked up says so in its name, pointing to the share page.
+        private void MarkShareUnresolved(FileItem it)
+        {
+            Dispatcher.BeginInvoke((Action)(() => { it.Name = Lang.T("Share.Fail", "（解析失败）") + Lang.T("Share.ResolveHint", "，前往分享页查看"); }));
         }
 
         // ================= 分享 / 重命名 / 移动 =================
@@ -220,12 +229,15 @@ namespace MeldeZa.Wpf
             SetStatus(Lang.T("M.Renaming", Lang.T("M.Renaming", "正在重命名...")));
             ApiResult r = await Task.Run(() => item.IsDir ? _api.RenameFolder(item.Id, name) : _api.RenameFile(item.Id, name));
             if (!r.Success) { SetStatus(Lang.T("E.Rename", Lang.T("E.Rename", "重命名失败：")) + r.Message); MessageBox.Show(r.Message, "重命名失败"); return; }
+            ShowToast(Lang.T("D.RenameDone", "重命名成功"));
             SetStatus(Lang.T("M.Renamed", Lang.T("M.Renamed", "已重命名")));
             LoadView();
         }
 
         private async void MenuMove_Click(object sender, RoutedEventArgs e)
         {
+            // The copy menu item shares this handler; a copy goes through Copy_Click.
+            if (sender == MenuCopy) { Copy_Click(sender, e); return; }
             var sel = SelectedItems();
             if (sel.Count == 0) { MessageBox.Show(Lang.T("D.MoveNothing", Lang.T("D.MoveNothing", "请先选中要移动的项目"))); return; }
             var dlg = new MoveDialog(_api) { Owner = this };
@@ -243,8 +255,14 @@ namespace MeldeZa.Wpf
             foreach (var f in items) { if (f.IsDir) mvFolders.Add(f.Id); else mvFiles.Add(f.Id); }
             ApiResult r = await Task.Run(() => _api.BulkMove(mvFiles, mvFolders, dest));
             if (!r.Success) { MessageBox.Show(r.Message, Lang.T("E.Move", Lang.T("E.Move", "移动失败"))); return false; }
+            // Items the target already holds a same-named item for stay where they are; the user
+            // chooses to skip or overwrite them.
+            var clash = PanApi.List(r.Data, "conflicts");
+            var pending = clash == null ? new List<FileItem>() : items.FindAll(f => clash.Contains(f.Id));
+            bool resolved = pending.Count == 0 || await ResolveMoveConflicts(pending, dest);
             RefreshView();
-            return true;
+            if (resolved) ShowToast(Lang.T("D.MoveDone", "已移动"));
+            return resolved;
         }
     }
 }

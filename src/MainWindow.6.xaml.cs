@@ -30,7 +30,7 @@ namespace MeldeZa.Wpf
                 // folders happens on the client (UpdateClientPaging below). Recent listings use
                 // server paging instead.
                 if (_listingType == "folder") { r = await Task.Run(() => _api.Listing("folder", 1, 100000, _currentFolder)); }
-                else { r = await Task.Run(() => _api.RecentListing()); }
+                else { r = await Task.Run(() => _api.Listing("recent", _page, _pageSize, null)); }
                 if (!r.Success) return;
                 string sig = Sig(r.Raw);
                 if (sig == _folderSig) return;                            // 无变化
@@ -63,7 +63,7 @@ namespace MeldeZa.Wpf
         // 侧栏底部账号区：拉取并显示账户等级 +「仅显示到期时间」格式的剩余时间
         async void RefreshAccountLevel()
         {
-            if (_demo) { AccountLevelText.Text = "高级用户"; LevelBadge.Background = (System.Windows.Media.Brush)FindResource("AccentSoft");
+            if (_demo) { PanApi.UploadUrlLevel = 0; AccountLevelText.Text = "高级用户"; LevelBadge.Background = (System.Windows.Media.Brush)FindResource("AccentSoft");
                          AccountLevelText.Foreground = (System.Windows.Media.Brush)FindResource("AccentBrush");
                          DaysLeftText.Text = string.Format(Lang.T("User.DaysLeft", "剩余{0}天"), 365);
                          DaysLeftText.Foreground = (System.Windows.Media.Brush)FindResource("MutedBrush"); DaysLeftText.Visibility = Visibility.Visible; AccountBadgeRow.Visibility = Visibility.Visible; return; }
@@ -76,6 +76,8 @@ namespace MeldeZa.Wpf
                 {
                     label = PanApi.Str(ui.Data, "label");
                     levelType = PanApi.Str(ui.Data, "level_type");
+                    // 套餐上传等级（上传 URL 要用）；缺失、为零或不是数字时沿用上次的
+                    int lv; if (int.TryParse(PanApi.Str(ui.Data, "file_upload_level"), out lv) && lv > 0) PanApi.UploadUrlLevel = lv;
                 }
                 string expiry = "";
                 if (ov != null && ov.Success && ov.Data != null) expiry = PanApi.Str(ov.Data, "paidExpiryDate");
@@ -160,7 +162,7 @@ namespace MeldeZa.Wpf
         }
 
         // 刷新容量：非强制时 60 秒内只请求一次
-        async void RefreshQuota(bool force)
+        async void RefreshQuota(bool force = false)
         {
             if (!force && (DateTime.Now - _quotaAt).TotalSeconds < 60) return;
             // The timestamp is set before the request, so a failed request still counts toward the
@@ -183,15 +185,20 @@ namespace MeldeZa.Wpf
 
         async void Logout_Click(object sender, RoutedEventArgs e)
         {
-            if (MessageBox.Show(Lang.T("D.SignOut", Lang.T("D.SignOut", "退出当前账号？")), "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            // 如果下面有任务在跑，换一句更明确的确认，点错了可以点“否”
+            string ask = _transfers != null && _transfers.HasActiveWork
+                ? Lang.T("D.LogoutConfirm", "有上传/下载任务还在进行，退出登录会把它们全部取消，确定退出吗？")
+                : Lang.T("D.SignOut", Lang.T("D.SignOut", "退出当前账号？"));
+            if (MessageBox.Show(ask, "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             SetStatus(Lang.T("M.Logouting", Lang.T("M.Logouting", "正在退出登录...")));
             // A failed logout call is only logged, and the local session is cleared regardless.
             try { await Task.Run(() => _api.Logout()); } catch (Exception ex) { Log.Write("logout api failed: " + ex.Message); }
             SessionStore.Clear();
-            if (_transfers != null) _transfers.Items.Clear();   // 切换账号时清空转存列表
+            if (_transfers != null) { foreach (var t in new List<TransferItem>(_transfers.Items)) _transfers.Cancel(t); _transfers.Items.Clear(); }   // 切换账号时取消并清空转存列表
             AvatarCircle.Visibility = Visibility.Collapsed; AvatarFallback.Visibility = Visibility.Visible; AvatarLetter.Visibility = Visibility.Visible;   // 重置左下角头像（等新账号头像加载）
 
 
+            this.Hide();   // 收起主窗，弹登录窗
             var login = new LoginWindow();
             if (login.ShowDialog() == true && login.Session != null)       // 重新登录
             {
@@ -202,14 +209,16 @@ namespace MeldeZa.Wpf
                 _quotaKnown = false; _quotaAt = DateTime.MinValue; _folderSig = "";   // 重置额度/自动同步签名，换帐号后必定拉一次新数据
                 _page = 1; Search.Text = "";
                 _folderStyleApplied = Cfg.FolderStyle;
-                // 转存管理器绑定新的 _api
-                _transfers = new TransferManager(_api, Dispatcher); InitTransferTabs(); AttachTransferHandlers();
+                // 转存管理器绑定新的 _api：沿用现有的，免得它的事件处理再挂一遍
+                if (_transfers != null) _transfers.SetApi(_api);
+                else { _transfers = new TransferManager(_api, Dispatcher); InitTransferTabs(); AttachTransferHandlers(); }
                 TransferFloat.Visibility = Visibility.Collapsed; TransferPill.Visibility = Visibility.Collapsed;
                 AccountText.Text = login.Session.Username; RefreshAvatar(login.Session.AccountId, login.Session.Username);  // 重新加载头像
                 // Navigation resets to the root folder "0".
                 _path.Clear(); _path.Add(new KeyValuePair<string, string>("0", "我的文件")); _currentFolder = "0"; _listingType = "folder"; _sortKey = ""; NavFiles.IsChecked = true;
                 LoadView(); RefreshQuota(true); RefreshAccountLevel();
                 ShowToast(Lang.T("M.SignedIn", "已登录") + "：" + login.Session.Username);
+                this.Show();
             }
             else { _exiting = true; Close(); }  // 取消登录 → 退出
         }

@@ -30,7 +30,7 @@ namespace MeldeZa.Wpf
                 // the batch fallback.
                 for (int pageNo = 1; pageNo <= 200; pageNo++)
                 {
-                    ApiResult r = await Task.Run(() => PanApi.RecycleBinList(pageNo));
+                    ApiResult r = await Task.Run(() => _api.Listing("trash", pageNo, 100, null));
                     // A failed page ends paging; ids gathered so far are still used.
                     if (!r.Success) break;
                     Dictionary<string, object> rd = r.Data;
@@ -47,7 +47,7 @@ namespace MeldeZa.Wpf
                 // Nothing listed means nothing to delete, so neither the whole-bin call nor the
                 // batches run.
                 if (allFileIds.Count == 0 && allFolderIds.Count == 0) { SetStatus(Lang.T("M.TrashEmpty", "回收站已经是空的")); return; }
-                ApiResult ep = await Task.Run(() => PanApi.RecycleBinEmpty());
+                ApiResult ep = await Task.Run(() => _api.RecycleBinEmpty());
                 // Success of the whole-bin call skips the batched deletes and the quota refresh
                 // below.
                 if (ep.Success) { SetStatus(Lang.T("M.TrashEmptiedShort", "回收站已清空")); ShowToast(Lang.T("Msg.TrashEmptied", Lang.T("M.TrashEmptiedShort", "回收站已清空"))); LoadView(); return; }
@@ -59,15 +59,14 @@ namespace MeldeZa.Wpf
                 for (int i = 0; i < allFileIds.Count; i += 100)
                 {
                     List<string> batch = allFileIds.GetRange(i, Math.Min(100, allFileIds.Count - i));
-                    await Task.Run(() => PanApi.RecycleBinDelete(batch, true));
+                    await Task.Run(() => _api.BulkDelete(batch, null));
                     done += batch.Count;
                 }
-                // Folders are deleted separately from files; the second argument marks which kind
-                // the batch holds.
+                // Folders are deleted separately from files, as the second id list of the call.
                 for (int i = 0; i < allFolderIds.Count; i += 100)
                 {
                     List<string> batch = allFolderIds.GetRange(i, Math.Min(100, allFolderIds.Count - i));
-                    await Task.Run(() => PanApi.RecycleBinDelete(batch, false));
+                    await Task.Run(() => _api.BulkDelete(null, batch));
                     done += batch.Count;
                 }
                 SetStatus(Lang.T("M.TrashEmptiedN", "回收站已清空（") + done + " 项）");

@@ -108,7 +108,7 @@ namespace MeldeZa.Wpf
                 // the request is in flight, the token no longer matches and the stale result is
                 // dropped instead of overwriting the new view.
                 int expect = _viewToken;
-                var res = await Task.Run(delegate { return _api.ListFolder("", 1, 60); });
+                var res = await Task.Run(delegate { return _api.Listing("folder", 1, 60, _currentFolder); });
                 if (expect != _viewToken) return;                                // 列表已经切走了
                 // A failed or empty response returns without touching the list, so a brief network
                 // error never blanks the current view.
@@ -171,31 +171,6 @@ namespace MeldeZa.Wpf
         #endregion
 
         #region 套餐上传等级
-
-        /// <summary>查一次账户信息，把套餐上传等级填进去（上传 URL 要用）；失败就沿用上次的。</summary>
-        private async void RefreshAccountLevel()
-        {
-            try
-            {
-                // Demo mode forces level 0 and makes no network call.
-                if (_demo) { PanApi.UploadUrlLevel = 0; return; }
-                // The same account call that RefreshQuota uses. The level is looked up under user,
-                // then data, then the root, under three key names each.
-                var res = await Task.Run(delegate { return _api.Local(new OrderedParameters(), _api.GetCookies()); });
-                var root = res.Json; if (root == null) return;
-                object v = null;
-                var data = GetChild(root, "data"); var user = data == null ? null : GetChild(data, "user");
-                if (user != null) v = StrByKeys(user, "file_upload_level", "upload_level", "level");
-                if (v == null) v = StrByKeys(data, "file_upload_level", "upload_level", "level");
-                if (v == null) v = StrByKeys(root, "file_upload_level", "upload_level", "level");
-                int n;
-                // Zero, negative or unparsable values are ignored, so the last good level stays in
-                // effect.
-                if (v != null && int.TryParse(v.ToString().Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) && n > 0)
-                    PanApi.UploadUrlLevel = n;
-            }
-            catch { /* 等级不是什么要紧的事，不影响主要功能 */ }
-        }
 
         /// <summary>把到期时间写成人话：“剩余 123 天” / “今天到期” / “已过期 7 天”。</summary>
         private static string FormatExpiry(string raw)
@@ -468,32 +443,6 @@ namespace MeldeZa.Wpf
         /// <summary>5 秒内查过就不再查。</summary>
         private void RefreshQuotaSoon() { if ((DateTime.Now - _quotaAt).TotalSeconds < 5) return; RefreshQuota(true); }
 
-        /// <summary>查账户已用/总量，更新顶栏空间条。force=true 时不走 30 秒缓存。</summary>
-        private async void RefreshQuota(bool force = false)
-        {
-            // _quotaAt is updated only after a successful refresh, so failures are retried on the
-            // next call instead of being cached for 30 seconds.
-            if (!force && (DateTime.Now - _quotaAt).TotalSeconds < 30) return;
-            try
-            {
-                // Demo numbers, about 12.8 MB used of 50 GB, with no network call.
-                if (_demo) { _quotaUsed = 12800000; _quotaMax = 50000000000; ApplyQuota(12800000, 50000000000); return; }
-                var res = await Task.Run(delegate { return _api.Local(new OrderedParameters(), _api.GetCookies()); });
-                var root = res.Json; if (root == null) return;
-                object usedO = null, maxO = null;
-                var data = GetChild(root, "data"); var user = data == null ? null : GetChild(data, "user"); var quota = user == null ? null : GetChild(user, "quota");
-                if (quota != null) { usedO = StrByKeys(quota, "used_space", "used"); maxO = StrByKeys(quota, "max_space", "max"); }
-                long used = SizeBytes(usedO), max = SizeBytes(maxO);
-                // Fall back to fields directly under data when user.quota gives no usable maximum.
-                if (max <= 0) { if (data != null) { usedO = StrByKeys(data, "used_space", "used"); maxO = StrByKeys(data, "max_space", "max"); used = SizeBytes(usedO); max = SizeBytes(maxO); } }
-                // With no positive maximum, the panel keeps its previous state.
-                if (max <= 0) return;
-                ApplyQuota(used, max);
-                _quotaAt = DateTime.Now;
-            }
-            catch { }
-        }
-
         private void ApplyQuota(long used, long max)
         {
             if (max <= 0) { QuotaPanel.Visibility = Visibility.Collapsed; return; }
@@ -550,63 +499,6 @@ namespace MeldeZa.Wpf
             LoadView();  // 刷新列表，新任务可能出现在这里
         }
 
-        private async void Logout_Click(object sender, RoutedEventArgs e)
-        {
-            // 如果下面有任务在跑，确认一次，点错了可以点“否”
-            if (_transfers != null && _transfers.HasActiveWork)
-            {
-                var msg = Lang.T("D.LogoutConfirm", "有上传/下载任务还在进行，退出登录会把它们全部取消，确定退出吗？");
-                var yn = System.Windows.MessageBox.Show(
-                    msg, Lang.T("Auth.Logout", "退出登录"),
-                    System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
-                if (yn != System.Windows.MessageBoxResult.Yes) return;
-            }
-
-            // Clears the saved session before the login window, so cancelling leaves nothing
-            // behind to sign in with on the next start.
-            SessionStore.Clear();   // 退出只清本机保存的这份
-
-            // 收起主窗，弹登录窗
-            this.Hide();
-            var login = new LoginWindow();
-            var ok = login.ShowDialog();
-            if (ok.GetValueOrDefault() && login.Session != null)
-            {
-                // 重新登录成功：换 API 和账户信息，重启传输管理器绑定新 API
-                _api = new PanApi(1800) { AccessToken = login.Session.Token, AccountId = login.Session.AccountId };
-                _accountId = login.Session.AccountId;
-                _username = login.Session.Username;
-                // Reset the per-account caches: the quota, the list signature (so the next sync
-                // redraws) and the page.
-                _quotaKnown = false; _quotaAt = DateTime.MinValue;
-                _folderSig = "";
-                _page = 1;
-                Search.Text = "";
-                // Reuse the existing manager and rebind it to the new API, so its event handlers
-                // are not attached a second time.
-                if (_transfers != null) _transfers.SetApi(_api);
-                else
-                {
-                    _transfers = new TransferManager(_api, this.Dispatcher);
-                    InitTransferTabs();
-                    AttachTransferHandlers();
-                }
-                AccountText.Text = login.Session.Username;
-                RefreshAvatar(login.Session.AccountId, login.Session.Username);
-                ShowToast(Lang.T("M.SignedInAgain", "已重新登录") + "：" + login.Session.Username);
-                RefreshAccountLevel();
-                SetStatus(Lang.T("M.SignedInAgain", Lang.T("M.SignedInAgain", "已重新登录")));
-                this.Show();
-                LoadView();
-                // 换了账号，额度面板要刷一遍
-                RefreshQuota(true);
-            }
-            else
-            {
-                // 取消 → 关掉主窗，让程序退掉（避免留下个半死不活的主窗）
-                this.Close();
-            }
-        }
         #endregion
 
         #region Toast + 完成回调
