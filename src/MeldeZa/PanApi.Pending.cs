@@ -8,7 +8,6 @@ namespace MeldeZa
     {
         public class UploadTicket { public string Tracker; public long Offset; }
 
-        public ApiResult FolderListing(string folderId) { throw new NotImplementedException(); }
         public string GetDownloadUrl(string fileId) { throw new NotImplementedException(); }
         public ApiResult UrlUploadAdd(string url, string folderId) { throw new NotImplementedException(); }
         public ApiResult UrlUploadStatus(string id) { throw new NotImplementedException(); }
