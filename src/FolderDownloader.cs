@@ -92,7 +92,7 @@ namespace MeldeZa.Wpf
         }
 
         // 把名字里的非法文件名字符替换成 _，保证相对路径里没怪东西
-        private static string Safe(string name)
+        internal static string Safe(string name)
         {
             if (string.IsNullOrEmpty(name)) return "unnamed";
             char[] invalid = System.IO.Path.GetInvalidFileNameChars();

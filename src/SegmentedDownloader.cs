@@ -388,10 +388,9 @@ namespace MeldeZa.Wpf
                     if (_allowance < 0)
                     {
                         // Debt is turned into a wait. For example, at 1MB/s a 128KB read with an
-                        // empty bucket gives 131072 * 1000 / 1048576 = 125ms, and the debt is then
-                        // cleared.
+                        // empty bucket gives 131072 * 1000 / 1048576 = 125ms. The debt stays and the
+                        // time slept pays it off at the next call, so that time is not counted twice.
                         waitMs = (long)(-_allowance * 1000.0 / _rate);
-                        _allowance = 0;
                     }
                 }
                 // The sleep happens outside the lock so other parts can still account their bytes.

@@ -314,6 +314,24 @@ namespace MeldeZa.Wpf
             SaveState(true);
         }
 
+        /// <summary>批量删除任务（调用方已先取消它们），逐条按 Remove 处理；在后台线程做，界面不卡。</summary>
+        public Task RemoveTransfersByItems(List<TransferItem> items)
+        {
+            return Task.Run(delegate { foreach (var it in items) Remove(it); });
+        }
+
+        /// <summary>还有未结束（等待中 / 传输中）的任务。</summary>
+        public bool HasActiveWork
+        {
+            get
+            {
+                List<TransferItem> snapshot = _dispatcher.CheckAccess() ? new List<TransferItem>(Items)
+                    : _dispatcher.Invoke(new Func<List<TransferItem>>(delegate { return new List<TransferItem>(Items); }));
+                foreach (var it in snapshot) if (!it.IsFinished) return true;
+                return false;
+            }
+        }
+
         /// <summary>清除所有已完成（成功/失败/取消）的条目。</summary>
         public int ClearFinished()
         {
@@ -429,6 +447,7 @@ namespace MeldeZa.Wpf
                 bool ok = SegmentedDownloader.Download(url, dest, new SegmentedDownloader.Options
                 {
                     Connections = Cfg.Connections,
+                    BytesPerSecond = Cfg.DownloadLimitKB * 1024L,
                     IsCancelled = delegate { return it.CancelRequested; },
                     Status = delegate(string st) { Set(it, st); },
                     Progress = delegate(long done, long total) { Progress(it, done, total); }
@@ -856,9 +875,9 @@ namespace MeldeZa.Wpf
                 if (it.CancelRequested) { Set(it, "已取消"); return; }
                 Set(it, "扫描目录...");
                 var files = new List<string[]>();   // [rel 相对路径, id, size字符串]
-                // Listing failures are ignored here (the return value is not checked), so a
-                // subfolder that cannot be listed just contributes no files.
-                Collect(it, folderId, "", files, 0);
+                // A folder that cannot be listed fails the job (as FolderDownloader does), so a
+                // retry can pick up the files it would have missed.
+                if (!Collect(it, folderId, "", files, 0)) throw new Exception("列目录失败");
                 if (files.Count == 0) { Set(it, "完成"); return; }
 
                 long total = 0;
@@ -973,7 +992,7 @@ namespace MeldeZa.Wpf
                         // Items whose status is "trash" are left out of folder downloads, both
                         // subfolders and files.
                         if (PanApi.Str(fm, "status") == "trash") continue;   // 跳过回收站
-                        if (!Collect(it, PanApi.Str(fm, "id"), rel + PanApi.Str(fm, "folderName") + "/", files, depth + 1)) allOk = false;
+                        if (!Collect(it, PanApi.Str(fm, "id"), rel + FolderDownloader.Safe(PanApi.Str(fm, "folderName")) + "/", files, depth + 1)) allOk = false;
                     }
                 }
             }
@@ -987,7 +1006,7 @@ namespace MeldeZa.Wpf
                         var fm = o as Dictionary<string, object>;
                         if (fm == null) continue;
                         if (PanApi.Str(fm, "status") == "trash") continue;   // 跳过回收站
-                        files.Add(new string[] { rel + PanApi.Str(fm, "filename"), PanApi.Str(fm, "id"), PanApi.Str(fm, "fileSize") });
+                        files.Add(new string[] { rel + FolderDownloader.Safe(PanApi.Str(fm, "filename")), PanApi.Str(fm, "id"), PanApi.Str(fm, "fileSize") });
                     }
                 }
             }
@@ -1083,10 +1102,9 @@ namespace MeldeZa.Wpf
                             {"media_d", t.MediaDuration}, {"media_c", t.MediaCodec ?? ""}
                         });
                     }
-                    // Keeps at most 300 entries. Because Insert puts new items at index 0,
-                    // removing from the front drops the newest ones, not the oldest; with 320
-                    // entries the first 20 in the list are dropped.
-                    if (list.Count > 300) list.RemoveRange(0, list.Count - 300);   // 上限 300
+                    // Keeps at most 300 entries. Because Insert puts new items at index 0, the
+                    // oldest sit at the end; with 320 entries the last 20 in the list are dropped.
+                    if (list.Count > 300) list.RemoveRange(300, list.Count - 300);   // 上限 300
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(StatePath));
                     var obj = new Dictionary<string, object>{{ "items", list.ToArray() }};
                     string json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(obj);

@@ -26,8 +26,9 @@ namespace MeldeZa
                 if (_allowance > bucket) _allowance = bucket;
                 _allowance -= bytes;
                 // A deficit becomes a wait: 32768 bytes short at 65536 B/s gives 500 ms. The wait
-                // is capped at one second and the deficit is cleared.
-                if (_allowance < 0) { sleep = (long)((-_allowance) * 1000.0 / r); _allowance = 0; }
+                // is capped at one second; the deficit stays and the time slept pays it off at the
+                // next call, so that time is not counted twice.
+                if (_allowance < 0) sleep = (long)((-_allowance) * 1000.0 / r);
             }
             if (sleep > 0) Thread.Sleep((int)Math.Min(sleep, 1000));
         }
