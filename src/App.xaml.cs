@@ -164,7 +164,8 @@ namespace MeldeZa.Wpf
 
             // 记住账号：有会话直接进主窗口
             var sess = SessionStore.Load();
-            if (sess == null)
+            // Demo mode needs no login: MainWindow makes its demo account when handed no session.
+            if (sess == null && !demo)
             {
                 var login = new LoginWindow();
                 bool? ok = login.ShowDialog();

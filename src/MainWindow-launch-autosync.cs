@@ -9,6 +9,8 @@ namespace MeldeZa.Wpf;
 /// <summary>MainWindow · 启动参数处理 / 自动同步</summary>
 public partial class MainWindow
     {
+        private bool _autoSyncNotifyAttached;
+
         private void SubscribeAutoSyncAppNotifications()
         {
             // The flag keeps the handlers from being attached twice, which would refresh twice per
@@ -51,7 +53,7 @@ public partial class MainWindow
             void Apply()
             {
                 Title = online
-                    ? "SyroZa"
+                    ? Lang.T("App.Title", "飘雪网盘")
                     : Lang.T("M.OfflineTitle", "飘雪盘 · 离线（无网络）");
             }
 
@@ -61,6 +63,6 @@ public partial class MainWindow
 
         private async void AutoSyncTimer_Tick(object? s, EventArgs e)
         {
-            await AutoSyncTick();
+            await AutoSyncTickAsync();
         }
 }

@@ -590,22 +590,18 @@ namespace MeldeZa.Wpf
 
         // ======================== 多选批量 ========================
 
-        private async void SelDownload_Click(object sender, RoutedEventArgs e)
+        private void SelDownload_Click(object sender, RoutedEventArgs e)
         {
             var items = SelectedItems();
             var files = new List<FileItem>();
+            var folders = new List<FileItem>();
             foreach (var f in items)
             {
-                if (f.IsDir)
-                {
-                    // Folders are expanded recursively into their files. A null result for a
-                    // folder is skipped.
-                    var r = await GetFilesInFolderRecursive(f.Id, f.Name);
-                    if (r != null) files.AddRange(r);
-                }
+                // Folders are queued as folder downloads, which keep their tree locally.
+                if (f.IsDir) folders.Add(f);
                 else files.Add(f);
             }
-            if (files.Count == 0) return;
+            if (files.Count == 0 && folders.Count == 0) return;
             string dir;
             if (HasDefaultDir()) { dir = Cfg.DownloadDir; }
             else {
@@ -617,8 +613,10 @@ namespace MeldeZa.Wpf
             }
             foreach (var f in files)
                 _transfers.AddDownload(f.Id, f.Name, System.IO.Path.Combine(dir, SafeName(f.Name)));
+            foreach (var f in folders)
+                _transfers.AddFolderDownload(f.Id, f.Name, System.IO.Path.Combine(dir, SafeName(f.Name)));
             OpenTransferPanel();
-            SetStatus(files.Count + " 个文件下载已加入队列");
+            SetStatus((files.Count + folders.Count) + " 个下载已加入队列");
         }
 
         private void SelShare_Click(object sender, RoutedEventArgs e) {

@@ -61,9 +61,9 @@ namespace MeldeZa.Wpf
             // The local root is created before the task is queued, so the download starts with its
             // top folder already present.
             Directory.CreateDirectory(localRoot);
-            _transfers.AddDownload(item.Id, item.Name, localRoot);
+            _transfers.AddFolderDownload(item.Id, item.Name, localRoot);
             OpenTransferPanel();
-            SetStatus(Lang.T("M.QueuedFolder", "已加入下载队列（文件夹）："));
+            SetStatus(Lang.T("M.QueuedFolder", "已加入下载队列（文件夹）：") + item.Name);
         }
 
         /// <summary>移动时目标里已有同名的这批项：弹窗询问跳过或覆盖，再按所选重发一次移动。</summary>
@@ -182,25 +182,16 @@ namespace MeldeZa.Wpf
 
         private async void MenuCopy_Click(object sender, RoutedEventArgs e)
         {
-            var src = GetSelection();
+            var src = SelectedItems();
             if (src.Count != 1) { ShowToast(Lang.T("Copy.SelectOne", "请先选中一个文件夹")); return; }
             if (!src[0].IsDir) { ShowToast(Lang.T("Paste.NotFolder", "只能仿制文件夹（不能仿制文件）")); return; }
 
             string srcName = src[0].Name;
 
-            // 目标选择器：默认从根目录起，一层层进文件夹，最后到一个文件夹为止，
-            // 再输名称 → 完整仿制 (源名称) 到该文件夹下（只选文件夹不会落进它里面）。
-            // 你正看着的文件夹在顶部可直接选；拿不到根列表则兜底为当前文件夹。
-            var items = new List<FileItem>();
-            // A pinned folder, when configured, replaces the default root id as the starting
-            // listing for the picker. Only the first page of up to 100 entries is fetched.
-            var rootR = _api.Listing("folder", 1, 100, string.IsNullOrEmpty(Cfg.PinnedFolder) ? "0" : Cfg.PinnedFolder);
-            if (rootR != null && rootR.Success) items = PanApi.ParseItems(rootR);
-            else while (CurrentFolder != null && items.Count == 0) { items = PanApi.ParseItems(_api.Listing("folder", 1, 100, CurrentFolder)); break; }
-            // If both listings came back empty, the picker is seeded with whatever the active list
-            // is currently showing.
-            var items0 = items.Count > 0 ? items : ActiveList.Items.Cast<FileItem>().ToList();
-            var pickedFolder = ShowFolderPicker(items0);
+            // 目标选择器：从根目录起，一层层进文件夹，最后到一个文件夹为止，
+            // 再输名称 → 完整仿制 (源名称) 到该文件夹下。
+            var picker = new MoveDialog(_api) { Owner = this };
+            var pickedFolder = picker.ShowDialog() == true ? picker.TargetId : null;
             if (pickedFolder == null) return; // 取消
 
             // 询问目标文件夹名称（默认源名称）
@@ -210,11 +201,11 @@ namespace MeldeZa.Wpf
             SetBusy(true);
             try
             {
-                // The whole tree copy runs off the UI thread. CurrentFolder is read again only
-                // after it finishes, when the view is reloaded.
+                // The whole tree copy runs off the UI thread; the view is reloaded after it
+                // finishes.
                 int copied = await Task.Run(() => CopyFolderTree(src[0].Id, pickedFolder, dname, 0));
                 ShowToast((Lang.T("Copy.MadePrefix", "已仿制文件夹「") + dname + Lang.T("Copy.MadeMid", "」，复制了 ")) + copied + Lang.T("Copy.MadeSuffix", " 个文件"));
-                LoadFolder(CurrentFolder);
+                LoadView();
             }
             finally { SetBusy(false); }
         }
@@ -232,7 +223,7 @@ namespace MeldeZa.Wpf
 
         private async void MenuCancelShare_Click(object sender, RoutedEventArgs e)
         {
-            var picked = GetSelection();
+            var picked = SelectedItems();
             if (picked.Count == 0) return;
             if (System.Windows.MessageBox.Show(this, Lang.T("Msg.ConfirmCancelShare", "确定要取消所选内容的分享吗？"), Lang.T("Dlg.Share", "分享"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetBusy(true);
@@ -259,12 +250,12 @@ namespace MeldeZa.Wpf
                 ShowToast(string.Format(Lang.T("Msg.SharesCancelled", "已取消 {0} 个分享"), total));
             else
                 System.Windows.MessageBox.Show(this, Lang.T("M.ShareCancelFailed", "取消分享失败：") + Lang.T("M.NothingCancelled", "没有分享可取消"), Lang.T("Dlg.Share", "分享"), MessageBoxButton.OK, MessageBoxImage.Warning);
-            LoadFolder(CurrentFolder); SetBusy(false);
+            LoadView(); SetBusy(false);
         }
 
         private async void MenuDelete_Click(object sender, RoutedEventArgs e)
         {
-            var picked = GetSelection();
+            var picked = SelectedItems();
             if (picked.Count == 0) return;
             if (System.Windows.MessageBox.Show(this, Lang.T("Msg.ConfirmDelete", "确定删除所选项目吗？"), Lang.T("Dlg.Delete", "删除"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetBusy(true);
@@ -275,12 +266,12 @@ namespace MeldeZa.Wpf
             if (r == null || !r.Success) { System.Windows.MessageBox.Show(this, Lang.T("M.DeleteFailed", "删除失败：") + (r == null ? "" : r.Message), Lang.T("Dlg.Delete", "删除"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             ShowToast(Lang.T("Msg.Deleted", "已删除"));
             SetStatus(Lang.T("M.DeletedN", "已删除 ") + picked.Count);
-            LoadFolder(CurrentFolder);
+            LoadView();
         }
 
         private async void MenuRestore_Click(object sender, RoutedEventArgs e)
         {
-            var picked = GetSelection();
+            var picked = SelectedItems();
             if (picked.Count == 0) return;
             // 还原回它原来的文件夹（原文件夹已不在时回到根目录），文件夹会保留自己的名字与结构
             if (System.Windows.MessageBox.Show(this,
@@ -297,12 +288,12 @@ namespace MeldeZa.Wpf
             // still reports its successes.
             foreach (var r in results) { if (r != null && r.Success) ok++; else fail++; }
             ShowToast(fail == 0 ? string.Format(Lang.T("M.RestoredN", "已还原 {0} 项"), ok) : string.Format(Lang.T("M.RestoreSummary", "还原 {0} 项，失败 {1} 项（未删除的多半是源文件损坏）"), ok, fail));
-            LoadFolder(CurrentFolder);
+            LoadView();
         }
 
         private async void MenuPurge_Click(object sender, RoutedEventArgs e)
         {
-            var picked = GetSelection();
+            var picked = SelectedItems();
             if (picked.Count == 0) return;
             if (System.Windows.MessageBox.Show(this, Lang.T("Msg.ConfirmPurge", "确定要彻底删除所选项目吗？此操作不可恢复。"), Lang.T("Dlg.Purge", "删除"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetBusy(true);
@@ -313,7 +304,7 @@ namespace MeldeZa.Wpf
             if (r == null || !r.Success) { System.Windows.MessageBox.Show(this, Lang.T("M.PurgeFailed", "删除失败：") + (r == null ? "" : r.Message), Lang.T("Dlg.Delete", "删除"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             ShowToast(Lang.T("Msg.Deleted", "已删除"));
             SetStatus(Lang.T("M.DeletedN", "已删除 ") + picked.Count);
-            LoadFolder(CurrentFolder);
+            LoadView();
         }
 
         private void ApplyViewMode()

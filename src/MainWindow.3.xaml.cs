@@ -103,7 +103,7 @@ namespace MeldeZa.Wpf
         }
         private async void EmptyTrash_Click(object sender, RoutedEventArgs e)
         {
-            if (Ui.Confirm(this, Lang.T("Recycle.Hint", "回收站里的文件无法恢复，确定要清空回收站吗？"), Lang.T("Recycle.Clear", "清空回收站")) != Ui.Ok) return;
+            if (MessageBox.Show(this, Lang.T("Recycle.Hint", "回收站里的文件无法恢复，确定要清空回收站吗？"), Lang.T("Recycle.Clear", "清空回收站"), MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             SetStatus(Lang.T("Recycle.Clearing", "正在清空回收站…"));
             // A failure is shown as an information box, and the view is reloaded either way.
             var r = await System.Threading.Tasks.Task.Run(() => _api.RecycleBinEmpty());
@@ -505,22 +505,13 @@ namespace MeldeZa.Wpf
                 ListBoxItem container;
                 FileItem folder = FolderUnderDrag(e, out container);
                 if (folder == null || items == null) return;
-                await MoveItemsToFolder(items, folder);
+                await MoveItemsTo(items, folder.Id);
                 return;
             }
             if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
             string[] paths = (string[])e.Data.GetData(DataFormats.FileDrop);
             if (paths == null || paths.Length == 0) return;
-            var files = new List<string>();
-            foreach (string path in paths)
-            {
-                // Dropped folders are expanded into their files, and paths that are neither a file
-                // nor a folder are skipped.
-                if (Directory.Exists(path)) PathsFromDirectory(path, files);
-                else if (File.Exists(path)) files.Add(path);
-            }
-            if (files.Count == 0) { SetStatus(Lang.T("Up.NoFiles", "未检测到可上传文件")); return; }
-            EnqueueUploads(files);
+            UploadPaths(paths, _currentFolder);
         }
         private void List_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {

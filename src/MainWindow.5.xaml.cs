@@ -259,7 +259,7 @@ namespace MeldeZa.Wpf
             var clash = PanApi.List(r.Data, "conflicts");
             var pending = clash == null ? new List<FileItem>() : items.FindAll(f => clash.Contains(f.Id));
             bool resolved = pending.Count == 0 || await ResolveMoveConflicts(pending, dest);
-            RefreshView();
+            LoadView();
             if (resolved) ShowToast(Lang.T("D.MoveDone", "已移动"));
             return resolved;
         }

@@ -26,12 +26,15 @@ namespace MeldeZa.Wpf
             try
             {
                 ApiResult r;
+                // The view may change while the request runs; a result for a view that is gone is
+                // dropped.
+                string folder = _currentFolder, type = _listingType;
                 // A page size of 100000 pulls the whole folder in one request, so paging for
                 // folders happens on the client (UpdateClientPaging below). Recent listings use
                 // server paging instead.
                 if (_listingType == "folder") { r = await Task.Run(() => _api.Listing("folder", 1, 100000, _currentFolder)); }
                 else { r = await Task.Run(() => _api.Listing("recent", _page, _pageSize, null)); }
-                if (!r.Success) return;
+                if (!r.Success || folder != _currentFolder || type != _listingType) return;
                 string sig = Sig(r.Raw);
                 if (sig == _folderSig) return;                            // 无变化
                 // Capture the selected ids and the scroll offset before Render replaces the items.

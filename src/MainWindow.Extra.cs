@@ -50,7 +50,7 @@ namespace MeldeZa.Wpf
             // The timer is always created, even when auto sync is off, so ApplySettings can start
             // it later without building it again.
             _syncTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Cfg.SyncSeconds) };
-            _syncTimer.Tick += async (s, e) => await AutoSyncTick();
+            _syncTimer.Tick += async (s, e) => await AutoSyncTickAsync();
             if (Cfg.AutoSync) _syncTimer.Start();
         }
 
@@ -86,55 +86,6 @@ namespace MeldeZa.Wpf
             // Connections only affect transfers that open a connection after this point; running
             // transfers keep their current count.
             TransferItem.Settings_Connections = Cfg.Connections;  // 要放在下一个已建立的连接之前
-        }
-
-        private async Task AutoSyncTick()
-        {
-            try
-            {
-                if (WindowState == WindowState.Minimized) return;
-                if (_currentFolder != "" || _listingType != "folder") return;   // 只盯“我的文件”，别在别的页签上刷新
-                if (!this.IsVisible || !this.IsActive) return;                  // 没在看，就别折腾
-                if (_syncingSelection) return;                                   // 别打断选择
-                // Auto refresh always fetches page 1 with 60 items. Once the user has paged
-                // further, rendering page 1 would reset their place, so the tick is skipped.
-                if (_page >= 2) return;                                          // 翻到第二页以后不自动追加，避免越刷越长
-                var tab = this.ActiveList.Tag as string;
-                // On an "xp_" tab that is showing a tag listing, the root folder fetch would
-                // replace the wrong content.
-                if (tab != null && tab.StartsWith("xp_", StringComparison.Ordinal) && _listingIsTag) return;
-
-                // Capture the view token before the background call. If the user navigates while
-                // the request is in flight, the token no longer matches and the stale result is
-                // dropped instead of overwriting the new view.
-                int expect = _viewToken;
-                var res = await Task.Run(delegate { return _api.Listing("folder", 1, 60, _currentFolder); });
-                if (expect != _viewToken) return;                                // 列表已经切走了
-                // A failed or empty response returns without touching the list, so a brief network
-                // error never blanks the current view.
-                if (!res.Success || res.Json == null) return;                    // 临时失败别清空列表
-                string form = _api.CurrentListForm;
-
-                // 先算出指纹；同一份数据不重绘，免得整页闪一下。
-                var data = GetDataPart(res.Json);
-                var arr = GetListArray(data, form);
-                var ents = BuildFileEntries(arr, form);
-                // The signature covers only the form, the count, the first and last ids and
-                // whether pagination exists. A rename or a change in the middle of the page with
-                // the same ends is not seen, and the list is not redrawn until one of those parts
-                // changes.
-                string sig = Sig(form + "|" + ents.Count + "|" + (ents.Count > 0 ? ents[0].Id : "") + "|" + (ents.Count > 1 ? ents[ents.Count - 1].Id : "") + "|" + (JsonChild(data, "pagination") == null ? "0" : "1"));
-                if (sig == _folderSig) return;            // 没变：跳过
-
-                int sel = SelectedIndex();
-                // Remember the selected entry by id, not by index, because the redraw can shift
-                // positions. The bounds check guards against a selection index left over from an
-                // older, shorter view.
-                string selId = sel >= 0 && sel < (_view != null ? _view.Count : 0) ? _view[sel].Id : null;   // 刷新后恢复选中
-                RenderListing(res.Json, form, 1, 60);
-                if (selId != null) RestoreSelection(delegate(Entry en) { return en.Id == selId; });
-            }
-            catch { /* 下一次再试，别弹窗打扰 */ }
         }
 
         #endregion
@@ -305,9 +256,7 @@ namespace MeldeZa.Wpf
                 var dlg = new AboutDialog { Owner = this };
                 dlg.Loaded += delegate
                 {
-                    // The button is located by its visible text after the dialog loads. If that
-                    // text changes, the lookup returns null and the button gets no handler.
-                    var btn = FindButtonByText(dlg, "检查更新");
+                    var btn = dlg.CheckButton;
                     if (btn != null) btn.Click += async (s2, e2) =>
                     {
                         btn.IsEnabled = false; btn.Content = "正在检查…";

@@ -76,6 +76,7 @@ namespace MeldeZa.Wpf
         public MainWindow(SessionData sess)
         {
             InitializeComponent();
+            RestoreWindowState();
             FileListView.ItemsSource = _view; TileList.ItemsSource = _view;
             ApplyTileSize();
             ApplyListFontSize();
@@ -136,6 +137,8 @@ namespace MeldeZa.Wpf
                 RefreshQuota(true);
                 RefreshAccountLevel();
                 InitAutoSync();
+                SubscribeAutoSyncAppNotifications();
+                this.Closed += (s4, e4) => UnsubscribeAutoSyncAppNotifications();
                 _transfers.SetMaxDownloads(Cfg.ConcurrentDownloads);
                 _transfers.SetMaxUploads(Cfg.ConcurrentUploads);
                 PanApi.UploadLimitKB = Cfg.UploadLimitKB;
@@ -145,7 +148,7 @@ namespace MeldeZa.Wpf
                 this.Closing += MainWindow_Closing;
                 CheckUpdateOnStartup();
                 this.StateChanged += (s3, e3) => { if (WindowState == WindowState.Minimized && Cfg.CloseToTray && _tray != null) MinimizeToTray(); };
-                _transfers.Added += delegate(TransferItem added) { if (!_ready) return; this.Dispatcher.BeginInvoke(new Action(delegate { string switchTo = (added != null && added.Kind == "上传") ? "upload" : "download"; TransferFloatCollapsed = false; SaveTransferUi(); SwitchTransferTab(switchTo); })); };
+                _transfers.Added += delegate(TransferItem added) { if (!_ready) return; this.Dispatcher.BeginInvoke(new Action(delegate { string switchTo = (added != null && added.Kind == "上传") ? "upload" : "download"; OpenTransferPanel(); SwitchTransferTab(switchTo); })); };
                 _transfers.Info = delegate(string msg) { if (!string.IsNullOrEmpty(msg)) ShowToast(msg); };
                 // Transfers are restored after the Added handler is attached, so a restored task
                 // also switches the transfer panel to its tab.
@@ -191,11 +194,11 @@ namespace MeldeZa.Wpf
             {
                 // At most three thumbnail loads run at once. _thumbWorking is incremented here,
                 // under the queue lock, before the task starts, so two concurrent pumps cannot
-                // both see a free slot.
+                // both see a free slot; each finished load frees its slot and pumps again.
                 while (_thumbWorking < 3 && _thumbQueue.Count > 0)
                 {
                     var item = _thumbQueue.Dequeue(); _thumbWorking++;
-                    Task.Run(() => LoadThumb(item));
+                    Task.Run(() => { try { LoadThumb(item); } finally { lock (_thumbQueue) _thumbWorking--; PumpThumbs(); } });
                 }
             }
         }
