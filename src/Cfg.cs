@@ -53,7 +53,6 @@ namespace MeldeZa.Wpf
         public static int UploadChunkMB { get { return I("upload_chunk_mb", 16); } set { Set("upload_chunk_mb", value); } }
         public static string Proxy { get { return S("proxy", ""); } set { Set("proxy", (value ?? "").Trim()); } }
         public static string DownloadDir { get { return S("download_dir", ""); } set { Set("download_dir", value ?? ""); } }
-        public static string PinnedFolder { get { return S("pinned_folder", ""); } set { Set("pinned_folder", value ?? ""); } }
         public static bool GridView { get { return B("grid_view", true); } set { Set("grid_view", value); } }
         public static string TransferTab { get { return S("transfer_tab", "download"); } set { Set("transfer_tab", value ?? "download"); } }
         public static string ColumnWidths { get { return S("column_widths", ""); } set { Set("column_widths", value ?? ""); } }

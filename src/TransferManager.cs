@@ -694,9 +694,6 @@ namespace MeldeZa.Wpf
                 long zipSize = new System.IO.FileInfo(zipPath).Length;
                 it.Total = zipSize;
                 it.Done = 0;
-                // After packing, the item's local path is the temporary zip. The finally block
-                // deletes that zip, so a restore that reads this path back would find no folder.
-                it.LocalPath = zipPath;      // 本地源改成 zip
                 it.Name = folderName + ".zip";
                 Progress(it, 0, zipSize);
                 SaveState(true);

@@ -1,8 +1,7 @@
 // STAND-IN for the storage server's transfer side (see PanServer.cs): direct download links that
 // answer Range requests, whole and chunked uploads (chunks kept under the client's tracker, so an
 // interrupted upload resumes from the offset held here), and URL uploads that this stand-in really
-// fetches over HTTP into the account's folder. Folder listing and creation are here too, for the
-// folder transfers.
+// fetches over HTTP into the account's folder.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,6 +28,7 @@ namespace PanStub
             {
                 StoredFile f;
                 if (!acc.Files.TryGetValue(Arg(a, "file_id"), out f)) throw new ApiError("File not found.", 404);
+                f.Downloads++;
                 string key = Guid.NewGuid().ToString("N");
                 _links[key] = new KeyValuePair<Account, string>(acc, f.Id);
                 return new Dictionary<string, object> { { "download_url", BaseUrl + "/dl/" + key + "/" + Uri.EscapeDataString(f.Name) } };

@@ -105,16 +105,6 @@ namespace PanStub
             }
         }
 
-        /// <summary>A test's own call: sets the level that user_info/account_overview report.</summary>
-        public void SetLevel(string user, string levelType, string label, string paidExpiryDate)
-        {
-            lock (Gate)
-            {
-                var a = Accounts[user];
-                a.LevelType = levelType; a.Label = label; a.PaidExpiryDate = paidExpiryDate ?? "";
-            }
-        }
-
         protected string NewId() { return Interlocked.Increment(ref _nextId).ToString(CultureInfo.InvariantCulture); }
 
         protected string FilePath(string fileId) { return Path.Combine(DataDir, fileId + ".bin"); }

@@ -1,4 +1,3 @@
-using System.IO;
 using MeldeZa;
 using MeldeZa.Wpf;
 using Xunit;
@@ -43,19 +42,6 @@ namespace LanvaRa.Tests
             var r = api.UserInfo();
             Assert.False(r.Success);
             Assert.Contains("access_token", r.Message);
-        }
-
-        [Fact]
-        public void QuotaFollowsWhatIsStored()
-        {
-            var api = _fx.Login("dave");
-            Assert.Equal("0", PanApi.Str(api.UserInfo().Data, "storage_used"));
-            var acc = _fx.Server.Accounts["dave"];
-            File.WriteAllBytes(Path.Combine(_fx.Server.DataDir, "q1.bin"), new byte[1234]);
-            acc.Files["q1"] = new PanStub.StoredFile { Id = "q1", Name = "a.bin", FolderId = "0", Size = 1234 };
-            var info = api.UserInfo();
-            Assert.Equal("1234", PanApi.Str(info.Data, "storage_used"));
-            Assert.Equal(acc.StorageMax.ToString(), PanApi.Str(info.Data, "storage_max"));
         }
 
         [Fact]

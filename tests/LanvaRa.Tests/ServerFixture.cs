@@ -40,7 +40,11 @@ namespace LanvaRa.Tests
             return api;
         }
 
-        public void Dispose() { Server.Dispose(); }
+        public void Dispose()
+        {
+            Server.Dispose();
+            try { Directory.Delete(Home, true); } catch { }
+        }
     }
 
     [CollectionDefinition("server")]

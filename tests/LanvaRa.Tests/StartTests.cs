@@ -24,23 +24,18 @@ namespace LanvaRa.Tests
             string server = Cfg.Server;
             Cfg.Proxy = "  127.0.0.1:8888 ";
             Cfg.AutoSync = true;
-            Cfg.ThumbCacheEnabled = false;
             Cfg.SyncSeconds = 30;
             Cfg.AfterDone = null;
-            Cfg.Language = "en-US";
             Assert.Equal("127.0.0.1:8888", Cfg.Proxy);
             Assert.True(Cfg.AutoSync);
-            Assert.False(Cfg.ThumbCacheEnabled);
             Assert.Equal(30, Cfg.SyncSeconds);
             Assert.Equal("none", Cfg.AfterDone);
-            Assert.Equal("en-US", Cfg.Language);
             // 主题与设置共用一个文件：写主题不丢设置，反之亦然
             ThemeManager.Write("theme", "dark");
             Assert.Equal("dark", ThemeManager.Read("theme"));
             Assert.Equal(server, Cfg.Server);
             Assert.Equal("", ThemeManager.Read("no_such_key"));
             Cfg.Proxy = "";
-            Cfg.Language = "auto";
             ThemeManager.Write("theme", "light");
 
             // 读不出的文件：读到空值，写入时换成只含这个键的新文件

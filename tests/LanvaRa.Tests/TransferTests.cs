@@ -197,17 +197,16 @@ namespace LanvaRa.Tests
             var api = _fx.Login("limit");
             string path = WriteFile(Path.Combine(TempDir(), "l.bin"), 256 * 1024, 6);
             var sw = Stopwatch.StartNew();
+            PanApi.UploadLimitKB = 128;
+            try { Put(api, path, "0"); }
+            finally { PanApi.UploadLimitKB = 0; }
+            var limited = sw.Elapsed;
+            // The unlimited upload runs second, so that no first-call warm-up is counted in it.
+            sw.Restart();
             Put(api, path, "0");
             var free = sw.Elapsed;
-            PanApi.UploadLimitKB = 128;
-            try
-            {
-                sw.Restart();
-                Put(api, path, "0");
-                // One second's worth passes at once, the other 128 KB take a second at 128 KB/s.
-                Assert.True(sw.Elapsed.TotalSeconds > 0.9 && sw.Elapsed > free + free, "limited " + sw.Elapsed + ", free " + free);
-            }
-            finally { PanApi.UploadLimitKB = 0; }
+            // At most one second's worth passes at once; the other 128 KB take a second at 128 KB/s.
+            Assert.True(limited.TotalSeconds > 0.9 && limited > free + free, "limited " + limited + ", free " + free);
         }
     }
 }
