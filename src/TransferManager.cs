@@ -493,6 +493,8 @@ namespace MeldeZa.Wpf
 
         private void TryAutoExtract(TransferItem it, string filePath)
         {
+            // 文件夹下载途中解压其中一个文件：之后回到原来的进度状态，不把整个任务标成完成
+            string after = it.IsDone ? null : it.Status;
             try
             {
                 if (!Cfg.AutoExtract) return;
@@ -515,17 +517,17 @@ namespace MeldeZa.Wpf
                     {
                         try { System.IO.File.Delete(src); } catch { }
                     }
-                    Set(it, "完成（已解压）");
+                    Set(it, after ?? "完成（已解压）");
                     Log.Write("auto extract ok: " + src);
                 }
                 else
                 {
                     // 需要密码等情况跳过（不阻塞下载完成状态）
-                    Set(it, "完成");
+                    Set(it, after ?? "完成");
                     Log.Write("auto extract skipped: " + src + " -> " + err);
                 }
             }
-            catch (Exception e) { Log.Write("auto extract error: " + e); try { Set(it, "完成"); } catch { } }
+            catch (Exception e) { Log.Write("auto extract error: " + e); try { Set(it, after ?? "完成"); } catch { } }
         }
 
         /// <summary>手动解压（可带密码）。成功返回 null。</summary>
