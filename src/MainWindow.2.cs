@@ -570,14 +570,14 @@ namespace MeldeZa.Wpf
             string target = _currentFolder;
             try
             {
-                var pt = e.GetPosition(FileListView);
-                var hit = FileListView.InputHitTest(pt) as DependencyObject;
-                // The walk goes up the visual tree from the hit element to its ListViewItem.
-                // Dropping onto a folder row uploads into that folder. Any failure here leaves the
-                // current folder as the target.
-                while (hit != null && !(hit is ListViewItem))
+                var pt = e.GetPosition(ActiveList);
+                var hit = ActiveList.InputHitTest(pt) as DependencyObject;
+                // The walk goes up the visual tree from the hit element to its ListBoxItem.
+                // Dropping onto a folder row or tile uploads into that folder. Any failure here
+                // leaves the current folder as the target.
+                while (hit != null && !(hit is ListBoxItem))
                     hit = System.Windows.Media.VisualTreeHelper.GetParent(hit);
-                var lvi = hit as ListViewItem;
+                var lvi = hit as ListBoxItem;
                 if (lvi != null)
                 {
                     var item = lvi.Content as FileItem;

@@ -67,8 +67,7 @@ namespace MeldeZa.Wpf
             // context menu can act on several items; right-clicking an unselected item makes it
             // the only selection.
             if (item == null || item.IsSelected) return;
-            // Only FileListView is cleared here, so the tile view's selection is left unchanged.
-            FileListView.SelectedItems.Clear();
+            ActiveList.SelectedItems.Clear();
             item.IsSelected = true;
         }
         private void RowCheck_PreviewMouseDown(object sender, MouseButtonEventArgs e)

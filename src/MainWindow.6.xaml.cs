@@ -40,7 +40,7 @@ namespace MeldeZa.Wpf
                 // Capture the selected ids and the scroll offset before Render replaces the items.
                 // Afterwards selection can only be restored by id, not by object.
                 var selIds = new List<string>(); foreach (var x in SelectedItems()) selIds.Add(x.Id);
-                var sv = FindScrollViewer(FileListView); double off = sv != null ? sv.VerticalOffset : 0;
+                var sv = FindScrollViewer(ActiveList); double off = sv != null ? sv.VerticalOffset : 0;
                 Render(r);
                 if (_listingType == "folder") UpdateClientPaging(); else { SetPagingVisible(_totalPages > 1); PageSizeBox.Visibility = Visibility.Visible; UpdatePaging(r); }
                 // The signature is stored only after rendering succeeds. If Render throws, the
@@ -57,7 +57,7 @@ namespace MeldeZa.Wpf
                 }
                 // The offset was measured before rendering. If the new list is shorter, WPF clamps
                 // it to the scrollable range.
-                var sv2 = FindScrollViewer(FileListView); if (sv2 != null) sv2.ScrollToVerticalOffset(off);   // 尝试维持滚动位置
+                var sv2 = FindScrollViewer(ActiveList); if (sv2 != null) sv2.ScrollToVerticalOffset(off);   // 尝试维持滚动位置
                 SetStatus(Lang.T("M.SyncedAt", Lang.T("M.SyncedAt", "已同步更新（")) + DateTime.Now.ToString("HH:mm:ss") + "）");
             }
             catch (Exception ex) { Log.Write("autosync failed: " + ex.Message); }
@@ -218,7 +218,7 @@ namespace MeldeZa.Wpf
                 TransferFloat.Visibility = Visibility.Collapsed; TransferPill.Visibility = Visibility.Collapsed;
                 AccountText.Text = login.Session.Username; RefreshAvatar(login.Session.AccountId, login.Session.Username);  // 重新加载头像
                 // Navigation resets to the root folder "0".
-                _path.Clear(); _path.Add(new KeyValuePair<string, string>("0", "我的文件")); _currentFolder = "0"; _listingType = "folder"; _sortKey = ""; NavFiles.IsChecked = true;
+                _path.Clear(); _path.Add(new KeyValuePair<string, string>("0", "我的文件")); _currentFolder = "0"; _listingType = "folder"; _sortKey = ""; NavFiles.IsChecked = true; NewFolderButton.IsEnabled = true; UploadButton.IsEnabled = true;
                 LoadView(); RefreshQuota(true); RefreshAccountLevel();
                 ShowToast(Lang.T("M.SignedIn", "已登录") + "：" + login.Session.Username);
                 this.Show();

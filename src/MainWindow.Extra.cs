@@ -609,7 +609,7 @@ namespace MeldeZa.Wpf
             }
             else if (e.Key == Key.A && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
             {
-                FileListView.SelectAll();
+                ActiveList.SelectAll();
                 e.Handled = true;
             }
             else if (e.Key == Key.Back)
@@ -741,6 +741,14 @@ namespace MeldeZa.Wpf
             var payload = new Dictionary<string, object>();
             payload["folders"] = folders;
             payload["files"] = files;
+            // 我的分享读 shares：每个演示文件一条分享
+            if (type == "shared")
+            {
+                var shares = new List<object>();
+                foreach (Dictionary<string, object> f in files)
+                    shares.Add(new Dictionary<string, object> { { "share_id", f["id"] }, { "sharing_url", PanApi.ShareBase + "/s/" + f["id"] }, { "file_ids", new List<object> { f["id"] } }, { "date_created", f["date_added"] } });
+                payload["shares"] = shares;
+            }
             if (type != "folder")
                 payload["paging"] = new Dictionary<string, object> { { "current_page", page }, { "total_pages", (total + pageSize - 1) / pageSize }, { "pages", new List<object> { 1, 2 } } };
 

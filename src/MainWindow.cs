@@ -119,6 +119,8 @@ namespace MeldeZa.Wpf
             var boot = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
             boot.Tick += (s, e) => UpdateTransferUi(); boot.Start();
             _toastTimer.Tick += (s, e) => HideToast();
+            _searchTimer.Tick += (s, e) => { _searchTimer.Stop(); if (_listingType == "folder" || _listingType == "myshare") { _page = 1; UpdateClientPaging(); } else ApplyFilter(); };
+            Search.TextChanged += (s, e) => { _searchTimer.Stop(); _searchTimer.Start(); };
             // Only 25, 50 or 100 are accepted as page sizes; anything else, including a missing or
             // unparsable setting, falls back to 25. The combo box index follows the order 25, 50,
             // 100.
@@ -228,7 +230,7 @@ namespace MeldeZa.Wpf
                         bmp.DecodePixelWidth = 160;
                         bmp.EndInit();
                         bmp.Freeze();
-                        Dispatcher.BeginInvoke(new Action(() => { item.Thumb = bmp; }));
+                        Dispatcher.BeginInvoke(new Action(() => { item.Thumb = bmp; lock (_thumbCache) _thumbCache[item.Id] = bmp; }));
                         return;
                     }
                     catch (Exception ex) { Log.Write("thumb cache read failed: " + ex.Message); }
@@ -260,7 +262,7 @@ namespace MeldeZa.Wpf
                             img.DecodePixelWidth = 160;
                             img.EndInit();
                             img.Freeze();
-                            Dispatcher.BeginInvoke(new Action(() => { item.Thumb = img; }));
+                            Dispatcher.BeginInvoke(new Action(() => { item.Thumb = img; lock (_thumbCache) _thumbCache[item.Id] = img; }));
                         }
                         Log.Write("thumb ffmpeg ok: " + item.Name + " bytes=" + jpg.Length);
                         return;
@@ -307,7 +309,7 @@ namespace MeldeZa.Wpf
                         bmp.EndInit();
                         bmp.Freeze();
                         Log.Write("thumb ok: " + item.Name + " bytes=" + total);
-                        Dispatcher.BeginInvoke(new Action(() => { item.Thumb = bmp; }));
+                        Dispatcher.BeginInvoke(new Action(() => { item.Thumb = bmp; lock (_thumbCache) _thumbCache[item.Id] = bmp; }));
                     }
                 }
             }
