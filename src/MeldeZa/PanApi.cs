@@ -26,6 +26,9 @@ namespace MeldeZa
             set { UploadThrottle.BytesPerSecond = Math.Max(0, value) * 1024L; }
         }
 
+        /// <summary>分享链接的站点前缀。</summary>
+        public static string ShareBase { get { return ApiConfig.Server; } }
+
         public string AccessToken { get; set; } = "";
         public string AccountId { get; set; } = "";
 

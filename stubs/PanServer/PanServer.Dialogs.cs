@@ -1,5 +1,5 @@
 // STAND-IN (part of the storage server's stand-in, see PanServer.cs): password-reset requests,
-// checked against the stored accounts (no mail is sent), and the client's update manifest.
+// checked against the stored accounts and recorded (no mail is sent), and the client's update manifest.
 using System.Collections.Generic;
 using System.Text;
 
@@ -7,6 +7,9 @@ namespace PanStub
 {
     public partial class PanServer
     {
+        /// <summary>Usernames whose password reset was requested, in order (the mail is not sent).</summary>
+        public readonly List<string> ResetRequests = new List<string>();
+
         /// <summary>What /client/latest.json announces.</summary>
         public string LatestVersion = "1.0.0.3", LatestNotes = "", LatestUrl = "";
 
@@ -17,6 +20,7 @@ namespace PanStub
                 string user = Arg(a, "username");
                 if (user.Length == 0) throw new ApiError("Please provide the username.");
                 if (!Accounts.ContainsKey(user)) throw new ApiError("No account with that username.", 404);
+                ResetRequests.Add(user);
                 return null;
             }, open: true);
 

@@ -60,10 +60,13 @@ namespace LanvaRa.Tests
         }
 
         [Fact]
-        public void PasswordResetRequestIsAcceptedForTheAccount()
+        public void PasswordResetIsAcceptedForAKnownAccountAndRefusedForAnUnknownOne()
         {
-            var ok = new PanApi(30).ForgotPassword("bob");
+            var api = new PanApi(30);
+            var ok = api.ForgotPassword("bob");
             Assert.True(ok.Success, ok.Message);
+            Assert.Contains("bob", _fx.Server.ResetRequests);
+            Assert.False(api.ForgotPassword("nobody").Success);
         }
     }
 }
