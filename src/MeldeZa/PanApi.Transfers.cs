@@ -106,17 +106,7 @@ namespace MeldeZa
                         if (progress != null) progress(offset + sent, total);
                     }
                 }
-                HttpWebResponse resp;
-                try { resp = (HttpWebResponse)req.GetResponse(); }
-                catch (WebException wex) when (wex.Response is HttpWebResponse) { resp = (HttpWebResponse)wex.Response; }
-                using (resp)
-                using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                {
-                    r.HttpStatus = (int)resp.StatusCode;
-                    r.Raw = sr.ReadToEnd();
-                }
-                try { r.Json = Json().DeserializeObject(r.Raw) as System.Collections.Generic.Dictionary<string, object>; }
-                catch { r.Json = null; }
+                ReadReply(req, r);
             }
             catch (Exception ex)
             {

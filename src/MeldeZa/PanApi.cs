@@ -67,17 +67,7 @@ namespace MeldeZa
                 req.ReadWriteTimeout = _timeoutMs;
                 byte[] body = Encoding.UTF8.GetBytes(Json().Serialize(args));
                 using (var s = req.GetRequestStream()) s.Write(body, 0, body.Length);
-                HttpWebResponse resp;
-                try { resp = (HttpWebResponse)req.GetResponse(); }
-                catch (WebException wex) when (wex.Response is HttpWebResponse) { resp = (HttpWebResponse)wex.Response; }
-                using (resp)
-                using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                {
-                    r.HttpStatus = (int)resp.StatusCode;
-                    r.Raw = sr.ReadToEnd();
-                }
-                try { r.Json = Json().DeserializeObject(r.Raw) as Dictionary<string, object>; }
-                catch { r.Json = null; }
+                ReadReply(req, r);
             }
             catch (Exception ex)
             {
@@ -85,6 +75,22 @@ namespace MeldeZa
             }
             if (!r.Success) Log(action + " failed: " + r.Message);
             return r;
+        }
+
+        /// <summary>读应答：非 2xx 的应答体照样解析（服务器的错误信息在里面）。</summary>
+        private static void ReadReply(HttpWebRequest req, ApiResult r)
+        {
+            HttpWebResponse resp;
+            try { resp = (HttpWebResponse)req.GetResponse(); }
+            catch (WebException wex) when (wex.Response is HttpWebResponse) { resp = (HttpWebResponse)wex.Response; }
+            using (resp)
+            using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+            {
+                r.HttpStatus = (int)resp.StatusCode;
+                r.Raw = sr.ReadToEnd();
+            }
+            try { r.Json = Json().DeserializeObject(r.Raw) as Dictionary<string, object>; }
+            catch { r.Json = null; }
         }
 
         // ---- 应答取值 ----
