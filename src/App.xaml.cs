@@ -84,9 +84,9 @@ namespace MeldeZa.Wpf
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            // --demo skips the single-instance mutex and activation listener, so several demo
-            // copies can run side by side.
-            bool demo = Array.IndexOf(e.Args, "--demo") >= 0;
+            // Demo mode (--demo or PXP_DEMO=1, as MainWindow decides it) skips the single-instance
+            // mutex and activation listener, so several demo copies can run side by side.
+            bool demo = Array.IndexOf(e.Args, "--demo") >= 0 || Environment.GetEnvironmentVariable("PXP_DEMO") == "1";
             if (!demo)
             {
                 bool createdNew;
@@ -157,8 +157,8 @@ namespace MeldeZa.Wpf
             System.Windows.EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
                 new RoutedEventHandler((s3, e3) => ThemeManager.ApplyWindowChrome(s3 as Window)));
             // --dark is applied after ThemeManager.Load, so it overrides the stored theme for this
-            // run.
-            if (Array.IndexOf(e.Args, "--dark") >= 0) ThemeManager.Apply(true);
+            // run; the stored theme is left as it was.
+            if (Array.IndexOf(e.Args, "--dark") >= 0) ThemeManager.Apply(true, false);
             Cfg.MigrateDefaults();
             Network.ApplyProxy();
 

@@ -665,7 +665,7 @@ namespace MeldeZa.Wpf
                     {
                         mi.Visibility = _inTrash ? Visibility.Visible : Visibility.Collapsed;
                     }
-                    else if (share) mi.Visibility = Visibility.Collapsed;
+                    else mi.Visibility = share ? Visibility.Collapsed : Visibility.Visible;
                 }
                 var sp = o as Separator;
                 if (sp != null) sp.Visibility = _inTrash ? Visibility.Collapsed : Visibility.Visible;

@@ -197,7 +197,7 @@ namespace MeldeZa.Wpf
             // A failed logout call is only logged, and the local session is cleared regardless.
             try { await Task.Run(() => _api.Logout()); } catch (Exception ex) { Log.Write("logout api failed: " + ex.Message); }
             SessionStore.Clear();
-            if (_transfers != null) { foreach (var t in new List<TransferItem>(_transfers.Items)) _transfers.Cancel(t); _transfers.Items.Clear(); }   // 切换账号时取消并清空转存列表
+            if (_transfers != null) { foreach (var t in new List<TransferItem>(_transfers.Items)) _transfers.Cancel(t); _transfers.Items.Clear(); _transfers.SaveState(true); }   // 切换账号时取消并清空转存列表
             AvatarCircle.Visibility = Visibility.Collapsed; AvatarFallback.Visibility = Visibility.Visible; AvatarLetter.Visibility = Visibility.Visible;   // 重置左下角头像（等新账号头像加载）
 
 

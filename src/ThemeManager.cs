@@ -77,7 +77,7 @@ namespace MeldeZa.Wpf
             Apply(!IsDark);
         }
 
-        public static void Apply(bool dark)
+        public static void Apply(bool dark, bool save = true)
         {
             var app = Application.Current;
             if (app == null) return;
@@ -92,8 +92,9 @@ namespace MeldeZa.Wpf
             else md.Add(rd);
 
             IsDark = dark;
-            // Saves on every apply, so Load also rewrites the file with the same value.
-            ThemeManager.Write("theme", dark ? "dark" : "light");
+            // Saves unless told not to (--dark is for one run), so Load also rewrites the file
+            // with the same value.
+            if (save) ThemeManager.Write("theme", dark ? "dark" : "light");
         }
 
         // ---- 设置读写 ----

@@ -195,8 +195,8 @@ namespace MeldeZa.Wpf
                 if (it.IsDone || it.Status == "已暂停") continue;
                 if (it.IsFinished && it.Status != "已中断") continue;   // 未完成的任何状态都能暂停
                 // Pausing reuses the cancel flag to stop the worker. Set is called right away, so
-                // the row reads paused before the worker exits. When it does exit, the worker may
-                // overwrite this with "已取消".
+                // the row reads paused before the worker exits; Set keeps "已暂停" when the
+                // worker then reports "已取消".
                 it.CancelRequested = true;
                 Set(it, "已暂停");
                 n++;
@@ -1022,6 +1022,7 @@ namespace MeldeZa.Wpf
         /// </summary>
         private void Set(TransferItem it, string status)
         {
+            if (status == "已取消" && it.Status == "已暂停") return;   // 暂停的任务线程退出时仍是“已暂停”
             it.Status = status;
             // Only statuses starting with downloading, uploading or resuming keep a speed; every
             // other status zeroes it, so paused or finished rows never show a stale rate.

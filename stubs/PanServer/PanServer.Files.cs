@@ -47,7 +47,7 @@ namespace PanStub
                 int pages = size <= 0 ? 1 : Math.Max(1, (total + size - 1) / size);
                 int page = Math.Min(Math.Max(1, Num(a, "page")), pages);
                 int skip = size <= 0 ? 0 : (page - 1) * size, take = size <= 0 ? total : size;
-                var pageFolders = folders.Skip(skip).Take(take).Select(FolderEntry).ToList();
+                var pageFolders = folders.Skip(skip).Take(take).Select(f => FolderEntry(acc, f)).ToList();
                 return new Dictionary<string, object>
                 {
                     { "folders", pageFolders },
@@ -57,7 +57,7 @@ namespace PanStub
             });
 
             Op("file_info", (acc, a) => FileEntry(FileOf(acc, Arg(a, "file_id"))));
-            Op("folder_info", (acc, a) => FolderEntry(FolderOf(acc, Arg(a, "folder_id"))));
+            Op("folder_info", (acc, a) => FolderEntry(acc, FolderOf(acc, Arg(a, "folder_id"))));
 
             Op("folder_create", (acc, a) =>
             {
@@ -67,7 +67,7 @@ namespace PanStub
                 if (SameName(acc, parent, name, null, true) != null) throw new ApiError("A folder with that name already exists.");
                 var f = new Folder { Id = NewId(), Name = name, ParentId = parent };
                 acc.Folders[f.Id] = f;
-                return FolderEntry(f);
+                return FolderEntry(acc, f);
             });
 
             Op("file_rename", (acc, a) =>
@@ -83,7 +83,7 @@ namespace PanStub
                 string name = NewName(a);
                 if (SameName(acc, f.ParentId, name, f.Id, true) != null) throw new ApiError("A folder with that name already exists.");
                 f.Name = name;
-                return FolderEntry(f);
+                return FolderEntry(acc, f);
             });
 
             Op("move", (acc, a) =>
@@ -271,13 +271,21 @@ namespace PanStub
 
         private static string When(DateTime t) { return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture); }
 
-        private static Dictionary<string, object> FolderEntry(Folder f)
+        private static Dictionary<string, object> FolderEntry(Account acc, Folder f)
         {
             return new Dictionary<string, object>
             {
                 { "id", f.Id }, { "folderName", f.Name }, { "parentId", f.ParentId },
-                { "status", f.Trashed ? "trash" : "active" }, { "date_added", When(f.Created) }
+                { "status", f.Trashed ? "trash" : "active" }, { "date_added", When(f.Created) },
+                { "total_downloads", Downloads(acc, f.Id).ToString(CultureInfo.InvariantCulture) }
             };
+        }
+
+        /// <summary>The downloads of every file stored under a folder, its subfolders included.</summary>
+        private static long Downloads(Account acc, string folderId)
+        {
+            return acc.Files.Values.Where(x => x.FolderId == folderId).Sum(x => x.Downloads)
+                + acc.Folders.Values.Where(x => x.ParentId == folderId).Sum(x => Downloads(acc, x.Id));
         }
 
         private static Dictionary<string, object> FileEntry(StoredFile f)
