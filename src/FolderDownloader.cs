@@ -87,8 +87,16 @@ namespace MeldeZa.Wpf
                     var od = f as Dictionary<string, object>;
                     if (od == null) continue;
                     if (PanApi.Str(od, "status") == "trash") continue;
-                    files.Add(new KeyValuePair<string, string>(rel + Safe(PanApi.Str(od, "filename")), PanApi.Str(od, "id")));
+                    files.Add(new KeyValuePair<string, string>(Unique(rel + Safe(PanApi.Str(od, "filename")), k => files.Exists(x => string.Equals(x.Key, k, StringComparison.OrdinalIgnoreCase))), PanApi.Str(od, "id")));
                 }
+        }
+
+        // 同名（或清理后同名）的文件依次加 " (1)"、" (2)"…，后一个不会覆盖前一个
+        internal static string Unique(string rel, Predicate<string> taken)
+        {
+            string ext = System.IO.Path.GetExtension(rel), stem = rel.Substring(0, rel.Length - ext.Length);
+            for (int i = 1; taken(rel); i++) rel = stem + " (" + i + ")" + ext;
+            return rel;
         }
 
         // 把名字里的非法文件名字符替换成 _，保证相对路径里没怪东西

@@ -25,6 +25,8 @@ namespace MeldeZa.Wpf
         public string Status { get; set; }
         /// <summary>取消标记。</summary>
         internal volatile bool CancelRequested;
+        /// <summary>这个条目排队中和正在跑的次数：暂停后旧的一次退出前不许重试，否则清掉取消标记后两个线程会写同一个文件。</summary>
+        internal int Running;
 
         // —— 下面几个给「失败 / 中断 → 重试」用 ——
         public string FileId { get; set; }               // 下载：要下载的文件 id

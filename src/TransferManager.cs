@@ -104,20 +104,20 @@ namespace MeldeZa.Wpf
         public TransferItem AddDownload(string fileId, string name, string dest)
         {
             var it = new TransferItem { Id = fileId, Name = name, Kind = "下载", Status = "等待中", FileId = fileId, DestPath = dest };
-            it.RetryAction = delegate { Reset(it); EnqueueDownload(delegate { RunDownload(it, fileId, dest); }); };
+            it.RetryAction = delegate { Reset(it); EnqueueDownload(it, delegate { RunDownload(it, fileId, dest); }); };
             Insert(it);
             SaveState(true);
-            EnqueueDownload(delegate { RunDownload(it, fileId, dest); });
+            EnqueueDownload(it, delegate { RunDownload(it, fileId, dest); });
             return it;
         }
 
         public TransferItem AddUpload(string path, string folderId)
         {
             var it = new TransferItem { Id = path, Name = System.IO.Path.GetFileName(path), Kind = "上传", Status = "等待中", LocalPath = path, FolderId = folderId };
-            it.RetryAction = delegate { Reset(it); EnqueueUpload(delegate { RunUpload(it, path, folderId); }); };
+            it.RetryAction = delegate { Reset(it); EnqueueUpload(it, delegate { RunUpload(it, path, folderId); }); };
             Insert(it);
             SaveState(true);
-            EnqueueUpload(delegate { RunUpload(it, path, folderId); });
+            EnqueueUpload(it, delegate { RunUpload(it, path, folderId); });
             return it;
         }
 
@@ -127,7 +127,7 @@ namespace MeldeZa.Wpf
             var it = new TransferItem { Id = "demo", Name = name, Kind = "上传", Status = "等待中" };
             Insert(it);
             SaveState(true);
-            EnqueueUpload(delegate
+            EnqueueUpload(it, delegate
             {
                 Set(it, "上传中");
                 // Progress is simulated from 0 to 100 in steps of 5, one step every 50 ms, with a
@@ -141,10 +141,10 @@ namespace MeldeZa.Wpf
         public TransferItem AddFolderDownload(string folderId, string folderName, string destRoot)
         {
             var it = new TransferItem { Id = folderId, Name = folderName, Kind = "下载", Status = "等待中", FolderId = folderId, DestPath = destRoot };
-            it.RetryAction = delegate { Reset(it); EnqueueDownload(delegate { RunFolderDownload(it, folderId, destRoot); }); };
+            it.RetryAction = delegate { Reset(it); EnqueueDownload(it, delegate { RunFolderDownload(it, folderId, destRoot); }); };
             Insert(it);
             SaveState(true);
-            EnqueueDownload(delegate { RunFolderDownload(it, folderId, destRoot); });
+            EnqueueDownload(it, delegate { RunFolderDownload(it, folderId, destRoot); });
             return it;
         }
 
@@ -176,7 +176,7 @@ namespace MeldeZa.Wpf
             if (it == null) return;
             // 已暂停/中断/已完成/失败 都允许重试（从头重新开始）；正在等待或传输中不需要
             if (it.Status != "已中断" && it.Status != "已暂停" && !it.IsFinished) return;
-            if (it.RetryAction != null) it.RetryAction();
+            if (it.RetryAction != null && it.Running == 0) it.RetryAction();
         }
 
         /// <summary>暂停匹配条目：中断其传输并标记为“已暂停”，保留部分文件（.part）以便继续。
@@ -195,8 +195,8 @@ namespace MeldeZa.Wpf
                 if (it.IsDone || it.Status == "已暂停") continue;
                 if (it.IsFinished && it.Status != "已中断") continue;   // 未完成的任何状态都能暂停
                 // Pausing reuses the cancel flag to stop the worker. Set is called right away, so
-                // the row reads paused before the worker exits; Set keeps "已暂停" when the
-                // worker then reports "已取消".
+                // the row reads paused before the worker exits; Set keeps "已暂停" whatever the
+                // worker then reports.
                 it.CancelRequested = true;
                 Set(it, "已暂停");
                 n++;
@@ -218,7 +218,7 @@ namespace MeldeZa.Wpf
                 // Done items are skipped explicitly because IsFinished alone would let a
                 // successful item be restarted from scratch.
                 if (it.IsDone) continue;                 // 已完成的不用再试
-                if (it.RetryAction == null) continue;
+                if (it.RetryAction == null || it.Running > 0) continue;
                 if (it.Status != "已中断" && it.Status != "已暂停" && !it.IsFinished) continue;
                 it.RetryAction();
                 n++;
@@ -273,7 +273,7 @@ namespace MeldeZa.Wpf
             foreach (var it in snapshot)
             {
                 if (it.IsDone) continue;
-                if (it.RetryAction == null) continue;
+                if (it.RetryAction == null || it.Running > 0) continue;
                 if (it.Status != "已中断" && it.Status != "已暂停" && !it.IsFinished) continue;
                 it.RetryAction();
                 n++;
@@ -374,8 +374,15 @@ namespace MeldeZa.Wpf
 
         // ---------------- 并发队列（FIFO + 工作池） ----------------
 
-        private void EnqueueDownload(Action a) { lock (_downQueue) { _downQueue.Enqueue(a); } PumpDownload(); }
-        private void EnqueueUpload(Action a) { lock (_upQueue) { _upQueue.Enqueue(a); } PumpUpload(); }
+        private void EnqueueDownload(TransferItem it, Action a) { lock (_downQueue) { _downQueue.Enqueue(Counted(it, a)); } PumpDownload(); }
+        private void EnqueueUpload(TransferItem it, Action a) { lock (_upQueue) { _upQueue.Enqueue(Counted(it, a)); } PumpUpload(); }
+
+        // 排队中和执行中的都计入 it.Running，直到这一次执行结束
+        private static Action Counted(TransferItem it, Action a)
+        {
+            Interlocked.Increment(ref it.Running);
+            return delegate { try { a(); } finally { Interlocked.Decrement(ref it.Running); } };
+        }
 
         private void PumpDownload()
         {
@@ -639,17 +646,17 @@ namespace MeldeZa.Wpf
             if (doZip)
             {
                 it.Name = folderName + ".zip";    // 显示 zip 名
-                it.RetryAction = delegate { Reset(it); EnqueueUpload(delegate { RunZipUpload(it, sourceDir, targetFolderId); }); SaveState(false); };
+                it.RetryAction = delegate { Reset(it); EnqueueUpload(it, delegate { RunZipUpload(it, sourceDir, targetFolderId); }); SaveState(false); };
                 Insert(it);
                 SaveState(true);
-                EnqueueUpload(delegate { RunZipUpload(it, sourceDir, targetFolderId); });
+                EnqueueUpload(it, delegate { RunZipUpload(it, sourceDir, targetFolderId); });
                 return it;
             }
 
-            it.RetryAction = delegate { Reset(it); EnqueueUpload(delegate { RunFolderUpload(it, sourceDir, targetFolderId); }); SaveState(false); };
+            it.RetryAction = delegate { Reset(it); EnqueueUpload(it, delegate { RunFolderUpload(it, sourceDir, targetFolderId); }); SaveState(false); };
             Insert(it);
             SaveState(true);
-            EnqueueUpload(delegate { RunFolderUpload(it, sourceDir, targetFolderId); });
+            EnqueueUpload(it, delegate { RunFolderUpload(it, sourceDir, targetFolderId); });
             return it;
         }
 
@@ -1005,7 +1012,7 @@ namespace MeldeZa.Wpf
                         var fm = o as Dictionary<string, object>;
                         if (fm == null) continue;
                         if (PanApi.Str(fm, "status") == "trash") continue;   // 跳过回收站
-                        files.Add(new string[] { rel + FolderDownloader.Safe(PanApi.Str(fm, "filename")), PanApi.Str(fm, "id"), PanApi.Str(fm, "fileSize") });
+                        files.Add(new string[] { FolderDownloader.Unique(rel + FolderDownloader.Safe(PanApi.Str(fm, "filename")), k => files.Exists(x => string.Equals(x[0], k, StringComparison.OrdinalIgnoreCase))), PanApi.Str(fm, "id"), PanApi.Str(fm, "fileSize") });
                     }
                 }
             }
@@ -1022,15 +1029,17 @@ namespace MeldeZa.Wpf
         /// </summary>
         private void Set(TransferItem it, string status)
         {
-            if (status == "已取消" && it.Status == "已暂停") return;   // 暂停的任务线程退出时仍是“已暂停”
+            if (it.CancelRequested && it.Status == "已暂停") return;   // 暂停后旧线程报告的状态（段数、已取消…）都不覆盖“已暂停”
+            // 解压前已经报过一次完成
+            bool wasDone = it.IsDone || it.Status == "解压中…";
             it.Status = status;
             // Only statuses starting with downloading, uploading or resuming keep a speed; every
             // other status zeroes it, so paused or finished rows never show a stale rate.
             bool isActive = status.StartsWith("下载中") || status.StartsWith("上传中") || status.StartsWith("续传中");
             if (!isActive) it.Speed = 0;
-            // Completed is raised on every Set while the item counts as done, so a later status
-            // change such as "完成（已解压）" can raise it a second time for the same item.
-            if (it.IsDone) { var h = Completed; if (h != null) _dispatcher.BeginInvoke((Action)(() => h(it))); }
+            // Completed is raised once, when the item becomes done; a later status such as
+            // "完成（已解压）" does not raise it again.
+            if (it.IsDone && !wasDone) { var h = Completed; if (h != null) _dispatcher.BeginInvoke((Action)(() => h(it))); }
             // Terminal and paused states are saved immediately, so a restart after them sees the
             // right status.
             if (it.IsDone || status == "已取消" || status.StartsWith("失败") || status == "已中断" || status == "已暂停") SaveState(true);
@@ -1070,18 +1079,19 @@ namespace MeldeZa.Wpf
 
         public void SaveState(bool force = false)
         {
+            // Unforced saves within 800 ms of the last successful save are skipped; forced saves
+            // always write. The snapshot is taken before the lock: a worker waiting on the UI
+            // thread while holding it would deadlock with a save from the UI thread.
+            if (!force && (DateTime.Now - _lastSave).TotalMilliseconds < 800) return;
+            List<TransferItem> snapshot;
+            try
+            {
+                snapshot = _dispatcher.CheckAccess() ? new List<TransferItem>(Items) : _dispatcher.Invoke(new Func<List<TransferItem>>(delegate { return new List<TransferItem>(Items); }));
+            }
+            catch (Exception ex) { Log.Write("save state snapshot failed: " + ex.Message); return; }
+            // The lock serializes writers from worker threads, the timer and the UI.
             lock (_stateGate)
             {
-                // Unforced saves within 800 ms of the last successful save are skipped; forced
-                // saves always write. The lock serializes writers from worker threads, the timer
-                // and the UI.
-                if (!force && (DateTime.Now - _lastSave).TotalMilliseconds < 800) return;
-                List<TransferItem> snapshot;
-                try
-                {
-                    snapshot = _dispatcher.CheckAccess() ? new List<TransferItem>(Items) : _dispatcher.Invoke(new Func<List<TransferItem>>(delegate { return new List<TransferItem>(Items); }));
-                }
-                catch (Exception ex) { Log.Write("save state snapshot failed: " + ex.Message); return; }
                 try
                 {
                     var list = new List<object>();
@@ -1176,15 +1186,15 @@ namespace MeldeZa.Wpf
                     // "上传" with a local path. An entry that matches no branch gets no RetryAction
                     // and the retry paths skip it.
                     if (isFolder && it.ZipUpload && !string.IsNullOrEmpty(localPath))
-                        it.RetryAction = delegate { Reset(it); EnqueueUpload(delegate { RunZipUpload(it, localPath, folderId); }); SaveState(false); };
+                        it.RetryAction = delegate { Reset(it); EnqueueUpload(it, delegate { RunZipUpload(it, localPath, folderId); }); SaveState(false); };
                     else if (isFolder && !string.IsNullOrEmpty(localPath))
-                        it.RetryAction = delegate { Reset(it); EnqueueUpload(delegate { RunFolderUpload(it, localPath, folderId); }); SaveState(false); };
+                        it.RetryAction = delegate { Reset(it); EnqueueUpload(it, delegate { RunFolderUpload(it, localPath, folderId); }); SaveState(false); };
                     else if (kind == "上传" && !string.IsNullOrEmpty(localPath))
-                        it.RetryAction = delegate { Reset(it); EnqueueUpload(delegate { RunUpload(it, localPath, folderId); }); SaveState(false); };
+                        it.RetryAction = delegate { Reset(it); EnqueueUpload(it, delegate { RunUpload(it, localPath, folderId); }); SaveState(false); };
                     else if (!string.IsNullOrEmpty(fileId) && !string.IsNullOrEmpty(destPath))
-                        it.RetryAction = delegate { Reset(it); EnqueueDownload(delegate { RunDownload(it, fileId, destPath); }); SaveState(false); };
+                        it.RetryAction = delegate { Reset(it); EnqueueDownload(it, delegate { RunDownload(it, fileId, destPath); }); SaveState(false); };
                     else if (!string.IsNullOrEmpty(folderId) && !string.IsNullOrEmpty(destPath))
-                        it.RetryAction = delegate { Reset(it); EnqueueDownload(delegate { RunFolderDownload(it, folderId, destPath); }); SaveState(false); };
+                        it.RetryAction = delegate { Reset(it); EnqueueDownload(it, delegate { RunFolderDownload(it, folderId, destPath); }); SaveState(false); };
                     // Items are appended, not inserted at the front, so the saved order (newest
                     // first, as Insert builds it) is kept.
                     _dispatcher.Invoke(new Action(delegate { Items.Add(it); }));  // 加到尾部，保持原顺序

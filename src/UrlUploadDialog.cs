@@ -90,6 +90,7 @@ namespace MeldeZa.Wpf
                 // A random name keeps concurrent local downloads from writing the same temporary
                 // file.
                 string tmp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pxp-url-" + Guid.NewGuid().ToString("N") + ".tmp");
+                string dir = System.IO.Path.ChangeExtension(tmp, null);   // 改名用的本任务独有目录
                 try
                 {
                     using (var http = new HttpClient())
@@ -134,10 +135,10 @@ namespace MeldeZa.Wpf
                     // The file is renamed to the name taken from the link so the uploaded file
                     // gets that name rather than the random temporary one.
                     string safe = SafeFileName(task.Url);
-                    string dir = System.IO.Path.GetDirectoryName(tmp);
+                    // Each task renames inside a folder of its own, so two links ending in the
+                    // same file name never share a path.
+                    System.IO.Directory.CreateDirectory(dir);
                     string named = System.IO.Path.Combine(dir, safe);
-                    // Two links ending in the same file name map to the same path, so any earlier
-                    // file there is removed before the move.
                     if (System.IO.File.Exists(named)) System.IO.File.Delete(named);
                     System.IO.File.Move(tmp, named);
                     // Pointing tmp at the renamed file lets the finally block delete it whatever
@@ -172,7 +173,7 @@ namespace MeldeZa.Wpf
                 {
                     // Cleanup errors are swallowed so a locked temporary file cannot replace the
                     // task's real status.
-                    try { if (tmp != null && System.IO.File.Exists(tmp)) System.IO.File.Delete(tmp); } catch { }
+                    try { if (tmp != null && System.IO.File.Exists(tmp)) System.IO.File.Delete(tmp); if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir); } catch { }
                 }
             });
         }

@@ -169,6 +169,13 @@ namespace LanvaRa.Tests
             Assert.Equal(LocalTree(src), LocalTree(dest));
             foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
                 Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(dest + f.Substring(src.Length)));
+
+            // A second file of the same name in A lands beside the first instead of over it.
+            string dup = Put(api, WriteFile(Path.Combine(TempDir(), "a.txt"), 500, 9), PanApi.Str(a, "id"));
+            string again = TempDir();
+            Assert.Equal(4, FolderDownloader.Download(api, PanApi.Str(a, "id"), again, null));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(src, "a.txt")), File.ReadAllBytes(Path.Combine(again, "a.txt")));
+            Assert.Equal(Fetch(api, dup), File.ReadAllBytes(Path.Combine(again, "a (1).txt")));
         }
 
         [Fact]
