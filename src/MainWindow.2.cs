@@ -81,9 +81,8 @@ namespace MeldeZa.Wpf
                     long.TryParse(PanApi.Str(d, "fileSize"), out size);
                     long.TryParse(PanApi.Str(d, "downloads"), out dls);
                     string ext = (PanApi.Str(d, "extension") ?? "").ToLowerInvariant();
-                    // The displayed time falls back across five keys, while Time below is parsed
-                    // from date_added only. Sorting by time can therefore disagree with the shown
-                    // text when date_added is empty.
+                    // The displayed time falls back across five keys, and Time below is parsed
+                    // from the same text, so sorting by time agrees with the shown column.
                     var fileTime = FirstNonEmptyDate(d, "date_added", "uploadedDate", "uploaded_date", "dateAdded", "date_updated");
                     var fi = new FileItem
                     {
@@ -94,7 +93,7 @@ namespace MeldeZa.Wpf
                         ModifiedText = fileTime.Length > 0 ? fileTime : "—",
                         TypeText = TypeLabel(ext),
                         Size = size,
-                        Time = ParseTime(PanApi.Str(d, "date_added")),
+                        Time = ParseTime(fileTime),
                         Downloads = dls,
                         IconText = KindLetter(ext),
                         IconBrush = KindBrush(ext),
@@ -266,7 +265,7 @@ namespace MeldeZa.Wpf
         private void UpdateTotalCount()
         {
             if (TotalCountText == null || _view == null) return;
-            int n = _view.Count;
+            int n = _filteredCount;
             TotalCountText.Text = n > 0 ? string.Format(Lang.T("SS.Items", "共 {0} 项"), n) : "";
         }
 

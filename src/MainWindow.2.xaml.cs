@@ -207,6 +207,7 @@ namespace MeldeZa.Wpf
                 ShowToast((Lang.T("Copy.MadePrefix", "已仿制文件夹「") + dname + Lang.T("Copy.MadeMid", "」，复制了 ")) + copied + Lang.T("Copy.MadeSuffix", " 个文件"));
                 LoadView();
             }
+            catch (Exception ex) { System.Windows.MessageBox.Show(this, ex.Message, Lang.T("Dlg.Copy", "仿制文件夹"), MessageBoxButton.OK, MessageBoxImage.Warning); }
             finally { SetBusy(false); }
         }
 

@@ -498,6 +498,7 @@ namespace MeldeZa.Wpf
             bool moveDrop = e.Data.GetDataPresent(MoveDragFormat);
             if (_listingType != "folder") { e.Handled = true; return; }
             e.Handled = true;
+            HideDropOverlay();
             if (moveDrop)
             {
                 var items = e.Data.GetData(MoveDragFormat) as List<FileItem>;

@@ -31,8 +31,9 @@ namespace MeldeZa.Wpf
                 for (int pageNo = 1; pageNo <= 200; pageNo++)
                 {
                     ApiResult r = await Task.Run(() => _api.Listing("trash", pageNo, 100, null));
-                    // A failed page ends paging; ids gathered so far are still used.
-                    if (!r.Success) break;
+                    // A failed first page is reported as a failure; a later failed page ends
+                    // paging, and ids gathered so far are still used.
+                    if (!r.Success) { if (pageNo == 1) throw new Exception(r.Message); break; }
                     Dictionary<string, object> rd = r.Data;
                     System.Collections.Generic.List<object> fsl = rd == null ? null : PanApi.List(rd, "files");
                     System.Collections.Generic.List<object> fdl = rd == null ? null : PanApi.List(rd, "folders");
@@ -53,24 +54,22 @@ namespace MeldeZa.Wpf
                 if (ep.Success) { SetStatus(Lang.T("M.TrashEmptiedShort", "回收站已清空")); ShowToast(Lang.T("Msg.TrashEmptied", Lang.T("M.TrashEmptiedShort", "回收站已清空"))); LoadView(); return; }
                 SetStatus(Lang.T("M.Deleting", "正在删除 ") + (allFileIds.Count + allFolderIds.Count) + " 项...");
                 int done = 0;
-                // Files go in batches of 100: 250 ids give ranges 0-99, 100-199 and 200-249. The
-                // result of each batch is not checked, so done counts items sent, not items
-                // confirmed deleted.
+                // Files go in batches of 100: 250 ids give ranges 0-99, 100-199 and 200-249. Only
+                // batches the server confirms are counted in done.
                 for (int i = 0; i < allFileIds.Count; i += 100)
                 {
                     List<string> batch = allFileIds.GetRange(i, Math.Min(100, allFileIds.Count - i));
-                    await Task.Run(() => _api.BulkDelete(batch, null));
-                    done += batch.Count;
+                    if ((await Task.Run(() => _api.BulkDelete(batch, null))).Success) done += batch.Count;
                 }
                 // Folders are deleted separately from files, as the second id list of the call.
                 for (int i = 0; i < allFolderIds.Count; i += 100)
                 {
                     List<string> batch = allFolderIds.GetRange(i, Math.Min(100, allFolderIds.Count - i));
-                    await Task.Run(() => _api.BulkDelete(null, batch));
-                    done += batch.Count;
+                    if ((await Task.Run(() => _api.BulkDelete(null, batch))).Success) done += batch.Count;
                 }
-                SetStatus(Lang.T("M.TrashEmptiedN", "回收站已清空（") + done + " 项）");
-                ShowToast(Lang.T("Msg.TrashEmptied", Lang.T("M.TrashEmptiedShort", "回收站已清空")));
+                int left = allFileIds.Count + allFolderIds.Count - done;
+                if (left > 0) { SetStatus(Lang.T("E.Clean", "清空失败：") + left + " 项未删除"); MessageBox.Show(left + " 项未删除", "清空失败"); }
+                else { SetStatus(Lang.T("M.TrashEmptiedN", "回收站已清空（") + done + " 项）"); ShowToast(Lang.T("Msg.TrashEmptied", Lang.T("M.TrashEmptiedShort", "回收站已清空"))); }
                 LoadView();
                 RefreshQuotaSoon();
             }

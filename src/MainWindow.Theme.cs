@@ -311,6 +311,7 @@ namespace MeldeZa.Wpf
             catch (Exception ex)
             {
                 Log.Write("tray init failed: " + ex);
+                DisposeTray();
             }
         }
 
@@ -431,8 +432,9 @@ namespace MeldeZa.Wpf
             _syncingSelection = true;
             try
             {
-                // Rows are only added, never cleared, so rows still selected in the table stay
-                // selected after switching back from icon view.
+                // The rows are cleared first, so rows deselected in icon view are not left
+                // selected in the table.
+                FileListView.SelectedItems.Clear();
                 foreach (var item in TileList.SelectedItems)
                     if (!FileListView.SelectedItems.Contains(item)) FileListView.SelectedItems.Add(item);
             }
@@ -484,9 +486,7 @@ namespace MeldeZa.Wpf
             if (k == "A") return Lang.T("Type.Audio", "音频");
             if (ext == "txt" || ext == "md") return Lang.T("Type.Text", "文本");
             if (ext == "zip" || ext == "rar" || ext == "7z") return Lang.T("Type.Archive", "压缩包");
-            // This list is shorter than IsImageExt, so jpeg, bmp and similar fall through to the
-            // generic file label.
-            if (ext == "jpg" || ext == "png" || ext == "gif" || ext == "webp") return Lang.T("Type.Image", "图片");
+            if (IsImageExt(ext)) return Lang.T("Type.Image", "图片");
             return Lang.T("Type.File", "文件");
         }
 
