@@ -242,6 +242,7 @@ namespace MeldeZa.Wpf
         {
             if (_bitmap == null) return;
             _fit = true;
+            _zoom = 1.0;
             ScaleT.ScaleX = 1.0;
             ScaleT.ScaleY = 1.0;
             Preview.Stretch = System.Windows.Media.Stretch.Uniform;
@@ -258,9 +259,10 @@ namespace MeldeZa.Wpf
         private void ApplyActual()
         {
             if (_bitmap == null) return;
-            // Actual size turns off fit and resets the transform, but _zoom is left untouched, so
-            // the next wheel step continues from the earlier zoom value.
+            // Actual size turns off fit and resets the transform and _zoom, so the next wheel step
+            // starts from 1.
             _fit = false;
+            _zoom = 1.0;
             ScaleT.ScaleX = 1.0;
             ScaleT.ScaleY = 1.0;
             Preview.Stretch = System.Windows.Media.Stretch.None;
@@ -352,23 +354,30 @@ namespace MeldeZa.Wpf
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             if (_bitmap == null) return;
-            FileItem item = _items[_index];
+            // A picture from ShowLocal may have no item behind it; NameText then holds its name.
+            string name = _index < _items.Count ? _items[_index].Name : NameText.Text;
             var dialog = new SaveFileDialog
             {
-                FileName = item.Name,
-                Filter = "图片文件|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp|所有文件|*.*"
+                // WebP cannot be written here, so a .webp picture is offered as .png.
+                FileName = Path.GetExtension(name).ToLowerInvariant() == ".webp" ? Path.ChangeExtension(name, ".png") : name,
+                Filter = "图片文件|*.jpg;*.jpeg;*.png;*.gif;*.bmp|所有文件|*.*"
             };
             if (dialog.ShowDialog() != true) return;
             try
             {
                 BitmapEncoder encoder;
                 // The encoder is chosen from the extension the user typed. Anything other than
-                // png, bmp or gif, including .webp, is written as JPEG at quality 92.
+                // png, bmp or gif is written as JPEG at quality 92, with .jpg added to the name
+                // unless it already ends in .jpg or .jpeg.
                 string ext = Path.GetExtension(dialog.FileName).ToLowerInvariant();
                 if (ext == ".png") encoder = new PngBitmapEncoder();
                 else if (ext == ".bmp") encoder = new BmpBitmapEncoder();
                 else if (ext == ".gif") encoder = new GifBitmapEncoder();
-                else encoder = new JpegBitmapEncoder { QualityLevel = 92 };
+                else
+                {
+                    encoder = new JpegBitmapEncoder { QualityLevel = 92 };
+                    if (ext != ".jpg" && ext != ".jpeg") dialog.FileName += ".jpg";
+                }
                 encoder.Frames.Add(BitmapFrame.Create(_bitmap));
                 using (var file = File.Create(dialog.FileName))
                     encoder.Save(file);

@@ -217,12 +217,14 @@ namespace MeldeZa.Wpf
                 options.DestinationWidth = (uint)wantedPixels;
                 var ras = new InMemoryRandomAccessStream();
                 WaitAction(page.RenderToStreamAsync(ras, options));
+                page.Dispose();
                 ras.Seek(0);
                 var reader = new DataReader(ras.GetInputStreamAt(0));
                 WaitResult<uint>(reader.LoadAsync((uint)ras.Size));
                 byte[] data = new byte[ras.Size];
                 reader.ReadBytes(data);
                 reader.Dispose();
+                ras.Dispose();
                 var bmp = new BitmapImage();
                 using (var ms = new MemoryStream(data))
                 {

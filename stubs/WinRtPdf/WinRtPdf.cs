@@ -30,9 +30,10 @@ namespace Windows.Storage.Streams
     internal interface IOutputStream { }
     internal interface IRandomAccessStream { }
 
-    internal class InMemoryRandomAccessStream : IRandomAccessStream
+    internal class InMemoryRandomAccessStream : IRandomAccessStream, IDisposable
     {
         public InMemoryRandomAccessStream() { throw WinRt.Missing(); }
+        public void Dispose() { }
         public ulong Size { get { throw WinRt.Missing(); } }
         public IOutputStream GetOutputStreamAt(ulong position) { throw WinRt.Missing(); }
         public IInputStream GetInputStreamAt(ulong position) { throw WinRt.Missing(); }
@@ -71,9 +72,10 @@ namespace Windows.Data.Pdf
         public PdfPage GetPage(uint index) { throw WinRt.Missing(); }
     }
 
-    internal class PdfPage
+    internal class PdfPage : IDisposable
     {
         private PdfPage() { }
+        public void Dispose() { }
         public Size Size { get { throw WinRt.Missing(); } }
         public IAsyncAction RenderToStreamAsync(IRandomAccessStream output, PdfPageRenderOptions options) { throw WinRt.Missing(); }
     }
