@@ -1029,7 +1029,8 @@ namespace MeldeZa.Wpf
         /// </summary>
         private void Set(TransferItem it, string status)
         {
-            if (it.CancelRequested && it.Status == "已暂停") return;   // 暂停后旧线程报告的状态（段数、已取消…）都不覆盖“已暂停”
+            // 暂停后旧线程报告的状态（段数、已取消…）不覆盖“已暂停”，真正做完的“完成…”除外
+            if (it.CancelRequested && it.Status == "已暂停" && !status.StartsWith("完成")) return;
             // 解压前已经报过一次完成
             bool wasDone = it.IsDone || it.Status == "解压中…";
             it.Status = status;
