@@ -153,6 +153,9 @@ namespace PanStub
                 string temp = slot != null ? slot.TempPath : Path.Combine(DataDir, "up-" + Guid.NewGuid().ToString("N") + ".tmp");
                 long got;
                 // Bytes past the tracker's offset are from a piece that broke off: they are dropped.
+                // Such a piece may still hold the file until its handler sees the break; the next
+                // piece waits for it.
+                lock ((object)slot ?? new object())
                 using (var fs = new FileStream(temp, FileMode.OpenOrCreate, FileAccess.Write))
                 {
                     fs.SetLength(offset);
