@@ -26,7 +26,7 @@ namespace MeldeZa.Wpf
         /// Per-user store under the roaming application data folder; Save creates the MeldeZa
         /// directory on first write, so a missing directory simply reads as no records.
         /// </summary>
-        private static readonly string SettingsPath = Path.Combine(
+        private static readonly string StorePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "MeldeZa", "uploads.json");
 
@@ -44,9 +44,9 @@ namespace MeldeZa.Wpf
         {
             try
             {
-                if (!File.Exists(SettingsPath)) return new List<UploadSession>();
+                if (!File.Exists(StorePath)) return new List<UploadSession>();
                 var ser = new JavaScriptSerializer();
-                var root = ser.DeserializeObject(File.ReadAllText(SettingsPath)) as Dictionary<string, object>;
+                var root = ser.DeserializeObject(File.ReadAllText(StorePath)) as Dictionary<string, object>;
                 if (root == null || !root.ContainsKey("items")) return new List<UploadSession>();
                 var arr = root["items"] as object[];
                 var list = new List<UploadSession>();
@@ -83,7 +83,7 @@ namespace MeldeZa.Wpf
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
+                Directory.CreateDirectory(Path.GetDirectoryName(StorePath));
                 var arr = new object[list.Count];
                 for (int i = 0; i < list.Count; i++)
                 {
@@ -99,7 +99,7 @@ namespace MeldeZa.Wpf
                 var root = new Dictionary<string, object> { { "items", arr } };
                 // Rewrites the whole file each time; a failure is only logged, so the caller never
                 // sees it.
-                File.WriteAllText(SettingsPath, new JavaScriptSerializer().Serialize(root));
+                File.WriteAllText(StorePath, new JavaScriptSerializer().Serialize(root));
             }
             catch (Exception ex)
             {
