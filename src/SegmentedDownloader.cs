@@ -190,8 +190,7 @@ namespace MeldeZa.Wpf
                 {
                     // Existing part bytes are capped at the segment length, so an oversized part
                     // file cannot push Done past the segment.
-                    long already = Math.Min(existing, p.To - p.From + 1);
-                    p.Done = already;
+                    p.Done = Math.Min(existing, p.To - p.From + 1);
                 }
             }
 

@@ -753,10 +753,8 @@ namespace MeldeZa.Wpf
                 long totalBytes = 0;
                 foreach (var kv in files)
                 {
-                    long sz;
-                    // FileSize already returns a long; the parse always succeeds and just adds the
-                    // size. Files that cannot be read count as 0 bytes.
-                    if (long.TryParse(FileSize(kv.Key).ToString(), out sz)) totalBytes += sz;
+                    // Files that cannot be read count as 0 bytes.
+                    totalBytes += FileSize(kv.Key);
                 }
                 it.Total = totalBytes;
 

@@ -120,10 +120,7 @@ namespace MeldeZa.Wpf
                                     if ((DateTime.Now - lastUi).TotalMilliseconds > 400)
                                     {
                                         lastUi = DateTime.Now;
-                                        // Copies are taken because the lambda given to SetStatus
-                                        // runs later on the UI thread while read keeps growing.
-                                        long done = read, all = total;
-                                        SetStatus(task, all > 0 ? "客户端下载中 " + (done * 100 / all) + "%  " + Human(done) + " / " + Human(all) : "客户端下载中 " + Human(done));
+                                        SetStatus(task, total > 0 ? "客户端下载中 " + (read * 100 / total) + "%  " + Human(read) + " / " + Human(total) : "客户端下载中 " + Human(read));
                                     }
                                 }
                             }
