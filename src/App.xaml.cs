@@ -146,7 +146,7 @@ namespace MeldeZa.Wpf
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             InstallCrashHandlers();
             // 把 PanApi 的日志转到 App 的统一日志
-            PanApi.LogHook = (Action<string>)Log.Write;
+            PanApi.LogHook = Log.Write;
             Log.Write("app start");
             ThemeManager.Load();
             // Runs after the crash handlers and logging hook so a failing language or theme load

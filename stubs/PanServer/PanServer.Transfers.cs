@@ -155,7 +155,7 @@ namespace PanStub
                 // Bytes past the tracker's offset are from a piece that broke off: they are dropped.
                 // Such a piece may still hold the file until its handler sees the break; the next
                 // piece waits for it.
-                lock ((object)slot ?? new object())
+                lock (slot ?? new object())
                 using (var fs = new FileStream(temp, FileMode.OpenOrCreate, FileAccess.Write))
                 {
                     fs.SetLength(offset);
