@@ -108,33 +108,32 @@ namespace MeldeZa.Wpf
         {
             // Covers both null and empty messages, e.g. a failed result with no message.
             if (string.IsNullOrEmpty(msg)) return "登录失败，请稍后重试";
-            string m = msg;
             // Checks run in order and the first match wins, so put more specific phrases before
             // broader ones.
-            if (m.IndexOf("Could not authenticate user", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("Could not authenticate user", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "账号或密码不正确。若连续输错多次，账号可能被临时锁定，请稍后重试。";
-            if (m.IndexOf("Two-factor authentication", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("Two-factor authentication", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "该账号启用了两步验证，请先在网页端登录。";
-            if (m.IndexOf("Invalid two-factor", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("Invalid two-factor", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "两步验证码不正确。";
-            if (m.IndexOf("account may be locked", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("account may be locked", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "账号被临时锁定，请稍后重试。";
-            if (m.IndexOf("access_token", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("access_token", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "登录凭证已失效，请重新登录。";
-            if (m.IndexOf("timed out", StringComparison.OrdinalIgnoreCase) >= 0
-                || m.IndexOf("超时", StringComparison.OrdinalIgnoreCase) >= 0
-                || m.IndexOf("任务已取消", StringComparison.OrdinalIgnoreCase) >= 0
-                || m.IndexOf("已取消一个任务", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("timed out", StringComparison.OrdinalIgnoreCase) >= 0
+                || msg.IndexOf("超时", StringComparison.OrdinalIgnoreCase) >= 0
+                || msg.IndexOf("任务已取消", StringComparison.OrdinalIgnoreCase) >= 0
+                || msg.IndexOf("已取消一个任务", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "连接服务器超时，请检查网络后重试。";
-            if (m.IndexOf("Name or service not known", StringComparison.OrdinalIgnoreCase) >= 0
-                || m.IndexOf("无法解析", StringComparison.OrdinalIgnoreCase) >= 0
-                || m.IndexOf("No such host", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("Name or service not known", StringComparison.OrdinalIgnoreCase) >= 0
+                || msg.IndexOf("无法解析", StringComparison.OrdinalIgnoreCase) >= 0
+                || msg.IndexOf("No such host", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "无法连接服务器，请检查网络。";
-            if (m.IndexOf("Please provide", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (msg.IndexOf("Please provide", StringComparison.OrdinalIgnoreCase) >= 0)
                 return "账号或密码不能为空。";
             // Any character in the CJK Unified Ideographs range (U+4E00 to U+9FFF) means the text
             // is shown unchanged.
-            foreach (char c in m)
+            foreach (char c in msg)
                 if (c >= 0x4E00 && c <= 0x9FFF) return msg;   // already Chinese
             return "登录失败：" + msg;
         }
