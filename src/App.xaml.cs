@@ -155,7 +155,7 @@ namespace MeldeZa.Wpf
             Extractor.EnsureToolsDir();
             // 每个 Window 加载完成后应用标题栏配色修饰
             System.Windows.EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
-                new RoutedEventHandler((s3, e3) => ThemeManager.ApplyWindowChrome(s3 as Window)));
+                new RoutedEventHandler((sender, args) => ThemeManager.ApplyWindowChrome(sender as Window)));
             // --dark is applied after ThemeManager.Load, so it overrides the stored theme for this
             // run; the stored theme is left as it was.
             if (Array.IndexOf(e.Args, "--dark") >= 0) ThemeManager.Apply(true, false);

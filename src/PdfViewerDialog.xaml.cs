@@ -415,7 +415,7 @@ namespace MeldeZa.Wpf
         {
             try
             {
-                if (Owner == null) { ClampToWorkArea(); return; }
+                if (Owner == null) { UseDefaultSize(); return; }
                 double w = Math.Min(1400, Math.Max(560, Owner.ActualWidth * 0.94));
                 double h = Math.Min(1000, Math.Max(400, Owner.ActualHeight * 0.94));
                 this.Width = w;
@@ -428,7 +428,7 @@ namespace MeldeZa.Wpf
             catch { }
         }
 
-        private void ClampToWorkArea()
+        private void UseDefaultSize()
         {
             this.Width = 900;
             this.Height = 700;
