@@ -58,7 +58,7 @@ namespace MeldeZa.Wpf
                 // The offset was measured before rendering. If the new list is shorter, WPF clamps
                 // it to the scrollable range.
                 var sv2 = FindScrollViewer(ActiveList); if (sv2 != null) sv2.ScrollToVerticalOffset(off);   // 尝试维持滚动位置
-                SetStatus(Lang.T("M.SyncedAt", Lang.T("M.SyncedAt", "已同步更新（")) + DateTime.Now.ToString("HH:mm:ss") + "）");
+                SetStatus(Lang.T("M.SyncedAt", "已同步更新（") + DateTime.Now.ToString("HH:mm:ss") + "）");
             }
             catch (Exception ex) { Log.Write("autosync failed: " + ex.Message); }
         }
@@ -191,9 +191,9 @@ namespace MeldeZa.Wpf
             // 如果下面有任务在跑，换一句更明确的确认，点错了可以点“否”
             string ask = _transfers != null && _transfers.HasActiveWork
                 ? Lang.T("D.LogoutConfirm", "有上传/下载任务还在进行，退出登录会把它们全部取消，确定退出吗？")
-                : Lang.T("D.SignOut", Lang.T("D.SignOut", "退出当前账号？"));
+                : Lang.T("D.SignOut", "退出当前账号？");
             if (MessageBox.Show(ask, "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-            SetStatus(Lang.T("M.Logouting", Lang.T("M.Logouting", "正在退出登录...")));
+            SetStatus(Lang.T("M.Logouting", "正在退出登录..."));
             // A failed logout call is only logged, and the local session is cleared regardless.
             try { await Task.Run(() => _api.Logout()); } catch (Exception ex) { Log.Write("logout api failed: " + ex.Message); }
             SessionStore.Clear();
@@ -235,13 +235,13 @@ namespace MeldeZa.Wpf
             var files = new List<string>(); var folders = new List<string>();
             // Files and folders go to the trash call as separate id lists.
             foreach (var it in sel) { if (it.IsDir) folders.Add(it.Id); else files.Add(it.Id); }
-            SetStatus(Lang.T("M.Deleting", Lang.T("M.Deleting", "正在删除 ")) + sel.Count + " 项...");
+            SetStatus(Lang.T("M.Deleting", "正在删除 ") + sel.Count + " 项...");
             try {
                 var r = await Task.Run(() => _api.BulkTrash(files, folders));
                 // On failure the view is not reloaded, so the items stay visible.
                 if (!r.Success) { MessageBox.Show(r.Message, "删除失败"); return; }
-                SetStatus(Lang.T("M.DeletedN", Lang.T("M.DeletedN", "已删除 ")) + sel.Count + " 项"); ShowToast(Lang.T("M.DeletedN", Lang.T("M.DeletedN", "已删除 ")) + sel.Count + " 项"); LoadView();
-            } catch (Exception ex) { SetStatus(Lang.T("E.Delete", Lang.T("E.Delete", "删除失败：")) + ex.Message); MessageBox.Show(ex.Message, "删除失败"); }
+                SetStatus(Lang.T("M.DeletedN", "已删除 ") + sel.Count + " 项"); ShowToast(Lang.T("M.DeletedN", "已删除 ") + sel.Count + " 项"); LoadView();
+            } catch (Exception ex) { SetStatus(Lang.T("E.Delete", "删除失败：") + ex.Message); MessageBox.Show(ex.Message, "删除失败"); }
         }
     }
 }

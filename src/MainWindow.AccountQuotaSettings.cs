@@ -691,7 +691,7 @@ namespace MeldeZa.Wpf
                         else { _transfers = new TransferManager(_api, this.Dispatcher); InitTransferTabs(); AttachTransferHandlers(); }
                         AccountText.Text = win.Session.Username; RefreshAvatar(win.Session.AccountId, win.Session.Username);
                         ShowToast(Lang.T("M.SignedInAgain", "已重新登录") + "：" + win.Session.Username);
-                        RefreshAccountLevel(); SetStatus(Lang.T("M.SignedInAgain", Lang.T("M.SignedInAgain", "已重新登录")));
+                        RefreshAccountLevel(); SetStatus(Lang.T("M.SignedInAgain", "已重新登录"));
                         LoadView(); RefreshQuota(true);
                     }
                 }

@@ -808,7 +808,7 @@ namespace MeldeZa.Wpf
         {
             var it = TransferList.SelectedItem as TransferItem;
             string path = TransferPath(it);
-            if (string.IsNullOrEmpty(path)) { MessageBox.Show(Lang.T("D.NoLocalPath", Lang.T("D.NoLocalPath", "这条任务没有本地路径"))); return; }
+            if (string.IsNullOrEmpty(path)) { MessageBox.Show(Lang.T("D.NoLocalPath", "这条任务没有本地路径")); return; }
             try
             {
                 if (Directory.Exists(path)) Process.Start("explorer.exe", "\"" + path + "\"");
@@ -822,7 +822,7 @@ namespace MeldeZa.Wpf
         {
             var it = TransferList.SelectedItem as TransferItem;
             string path = TransferPath(it);
-            if (string.IsNullOrEmpty(path)) { MessageBox.Show(Lang.T("D.NoLocalPath", Lang.T("D.NoLocalPath", "这条任务没有本地路径"))); return; }
+            if (string.IsNullOrEmpty(path)) { MessageBox.Show(Lang.T("D.NoLocalPath", "这条任务没有本地路径")); return; }
             try { System.Windows.Clipboard.SetText(path); ShowToast(Lang.T("Msg.PathCopied", "路径已复制")); }
             catch { MessageBox.Show(path, "路径"); }
         }

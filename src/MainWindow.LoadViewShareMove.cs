@@ -73,7 +73,7 @@ namespace MeldeZa.Wpf
                     Render(r); UpdatePaging(r); if (_listingType == "recent") _folderSig = Sig(r.Raw); UpdateTotalCount();
                 }
             }
-            catch (Exception ex) { SetStatus(Lang.T("E.Read", Lang.T("E.Read", "读取异常：")) + ex.Message); }
+            catch (Exception ex) { SetStatus(Lang.T("E.Read", "读取异常：") + ex.Message); }
             finally { SetBusy(false); }
         }
 
@@ -174,7 +174,7 @@ namespace MeldeZa.Wpf
             foreach (FileItem folder in folders) _transfers.AddFolderDownload(folder.Id, folder.Name, IOPath.Combine(target, SafeName(folder.Name)));
             foreach (FileItem file in files) _transfers.AddDownload(file.Id, file.Name, IOPath.Combine(target, SafeName(file.Name)));
             OpenTransferPanel();
-            SetStatus(Lang.T("M.QueuedFolder", Lang.T("M.QueuedFolder", "已加入下载队列：文件夹 ")) + folders.Count + " 个、文件 " + files.Count + " 个");
+            SetStatus(Lang.T("M.QueuedFolder", "已加入下载队列：文件夹 ") + folders.Count + " 个、文件 " + files.Count + " 个");
         }
 
         private async void MenuDownloadSelectedFolder_Click(object sender, RoutedEventArgs e)
@@ -194,7 +194,7 @@ namespace MeldeZa.Wpf
             string local = IOPath.Combine(target, SafeName(folder.Name));
             _transfers.AddFolderDownload(folder.Id, folder.Name, local);
             OpenTransferPanel();
-            SetStatus(Lang.T("M.QueuedDownload", Lang.T("M.QueuedDownload", "已加入下载队列：")) + folder.Name + "（文件夹）");
+            SetStatus(Lang.T("M.QueuedDownload", "已加入下载队列：") + folder.Name + "（文件夹）");
         }
 
         private async void MenuShare_Click(object sender, RoutedEventArgs e)
@@ -204,17 +204,17 @@ namespace MeldeZa.Wpf
             var files = new List<string>();
             var folders = new List<string>();
             foreach (var f in sel) { if (f.IsDir) folders.Add(f.Id); else files.Add(f.Id); }
-            SetStatus(Lang.T("M.Sharing", Lang.T("M.Sharing", "正在生成分享链接...")));
+            SetStatus(Lang.T("M.Sharing", "正在生成分享链接..."));
             ApiResult r = await Task.Run(() => _api.ShareItems(files, folders));
-            if (!r.Success) { SetStatus(Lang.T("E.Share", Lang.T("E.Share", "分享失败：")) + r.Message); MessageBox.Show(r.Message, "分享失败"); return; }
+            if (!r.Success) { SetStatus(Lang.T("E.Share", "分享失败：") + r.Message); MessageBox.Show(r.Message, "分享失败"); return; }
             string url = r.Data == null ? "" : PanApi.Str(r.Data, "sharing_url");
             // With success but no link in the data, the raw response is shown so the user still
             // sees what the server returned.
             if (string.IsNullOrEmpty(url)) { MessageBox.Show(r.Raw, "分享结果"); return; }
             // Clipboard failures are ignored; the link is still shown in the dialog below.
             try { Clipboard.SetText(url); } catch { }
-            SetStatus(Lang.T("M.LinkCopiedShort", Lang.T("M.LinkCopiedShort", "分享链接已复制")));
-            ShowToast(Lang.T("M.LinkCopiedShort", Lang.T("M.LinkCopiedShort", "分享链接已复制")));
+            SetStatus(Lang.T("M.LinkCopiedShort", "分享链接已复制"));
+            ShowToast(Lang.T("M.LinkCopiedShort", "分享链接已复制"));
             MessageBox.Show(Lang.T("D.LinkCopiedBody", "分享链接已复制到剪贴板：") + "\r\n\r\n" + url, Lang.T("D.ShareOk", "分享成功"));
         }
 
@@ -225,11 +225,11 @@ namespace MeldeZa.Wpf
             string name = InputDialog.Show(this, "重命名", "新名称：", item.Name);
             // Cancelling, an empty name or an unchanged name sends no request.
             if (string.IsNullOrEmpty(name) || name == item.Name) return;
-            SetStatus(Lang.T("M.Renaming", Lang.T("M.Renaming", "正在重命名...")));
+            SetStatus(Lang.T("M.Renaming", "正在重命名..."));
             ApiResult r = await Task.Run(() => item.IsDir ? _api.RenameFolder(item.Id, name) : _api.RenameFile(item.Id, name));
-            if (!r.Success) { SetStatus(Lang.T("E.Rename", Lang.T("E.Rename", "重命名失败：")) + r.Message); MessageBox.Show(r.Message, "重命名失败"); return; }
+            if (!r.Success) { SetStatus(Lang.T("E.Rename", "重命名失败：") + r.Message); MessageBox.Show(r.Message, "重命名失败"); return; }
             ShowToast(Lang.T("D.RenameDone", "重命名成功"));
-            SetStatus(Lang.T("M.Renamed", Lang.T("M.Renamed", "已重命名")));
+            SetStatus(Lang.T("M.Renamed", "已重命名"));
             LoadView();
         }
 
@@ -238,7 +238,7 @@ namespace MeldeZa.Wpf
             // The copy menu item shares this handler; a copy goes through Copy_Click.
             if (sender == MenuCopy) { Copy_Click(sender, e); return; }
             var sel = SelectedItems();
-            if (sel.Count == 0) { MessageBox.Show(Lang.T("D.MoveNothing", Lang.T("D.MoveNothing", "请先选中要移动的项目"))); return; }
+            if (sel.Count == 0) { MessageBox.Show(Lang.T("D.MoveNothing", "请先选中要移动的项目")); return; }
             var dlg = new MoveDialog(_api) { Owner = this };
             if (dlg.ShowDialog() != true) return;
             // An empty target id from the dialog means the root folder "0".
@@ -253,7 +253,7 @@ namespace MeldeZa.Wpf
             // Files and folders go to the server as separate id lists in one bulk request.
             foreach (var f in items) { if (f.IsDir) mvFolders.Add(f.Id); else mvFiles.Add(f.Id); }
             ApiResult r = await Task.Run(() => _api.BulkMove(mvFiles, mvFolders, dest));
-            if (!r.Success) { MessageBox.Show(r.Message, Lang.T("E.Move", Lang.T("E.Move", "移动失败"))); return false; }
+            if (!r.Success) { MessageBox.Show(r.Message, Lang.T("E.Move", "移动失败")); return false; }
             // Items the target already holds a same-named item for stay where they are; the user
             // chooses to skip or overwrite them.
             var clash = PanApi.List(r.Data, "conflicts");

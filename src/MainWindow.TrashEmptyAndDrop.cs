@@ -20,7 +20,7 @@ namespace MeldeZa.Wpf
         /// </summary>
         private async void BtnTrashEmpty_Click(object sender, RoutedEventArgs e)
         {
-            if (MessageBox.Show(Lang.T("D.PurgeTrash", Lang.T("D.PurgeTrash", "确定清空回收站？所有项目将被彻底删除，不可恢复。")), "确认", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+            if (MessageBox.Show(Lang.T("D.PurgeTrash", "确定清空回收站？所有项目将被彻底删除，不可恢复。"), "确认", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             SetBusy(true); SetStatus(Lang.T("SS.Reading", "正在读取…"));
             try
             {

@@ -92,7 +92,7 @@ namespace MeldeZa.Wpf
             if (sess == null && _demo) sess = new SessionData { Token = "demo", AccountId = "0", Username = "demo" };
             if (sess == null)
             {
-                MessageBox.Show(Lang.T("D.NoSession", Lang.T("D.NoSession", "未找到登录状态，请重新登录。")), "飘雪网盘", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(Lang.T("D.NoSession", "未找到登录状态，请重新登录。"), "飘雪网盘", MessageBoxButton.OK, MessageBoxImage.Information);
                 Close(); return;
             }
             _api = new PanApi(1800) { AccessToken = sess.Token, AccountId = sess.AccountId };
