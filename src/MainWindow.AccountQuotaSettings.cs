@@ -428,7 +428,7 @@ namespace MeldeZa.Wpf
         {
             var ib = AvatarCircle.Fill as ImageBrush;
             var dlg = new SettingsDialog(_demo ? null : _api, _accountId, _username,
-                ib == null ? null : (System.Windows.Media.ImageSource)ib.ImageSource) { Owner = this };
+                ib == null ? null : ib.ImageSource) { Owner = this };
             dlg.ShowDialog();
             // Runs however the dialog closed; ApplySettings reapplies whatever Cfg currently
             // holds.

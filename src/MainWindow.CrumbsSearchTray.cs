@@ -400,7 +400,7 @@ namespace MeldeZa.Wpf
             try
             {
                 var src = ActiveList;
-                var dst = _gridView ? FileListView : (System.Windows.Controls.ListBox)TileList;
+                var dst = _gridView ? FileListView : TileList;
                 dst.SelectedItems.Clear();
                 foreach (var item in src.SelectedItems) dst.SelectedItems.Add(item);
             }

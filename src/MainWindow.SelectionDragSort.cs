@@ -112,7 +112,7 @@ namespace MeldeZa.Wpf
             LoadView();
         }
 
-        private ItemsControl ActiveItemsControl { get { return _gridView ? (ItemsControl)TileList : FileListView; } }
+        private ItemsControl ActiveItemsControl { get { return _gridView ? TileList : FileListView; } }
         /// <summary>
         /// The marquee canvas's parent is the shared coordinate space for the press point, the list
         /// bounds and each item's bounds.
@@ -249,7 +249,7 @@ namespace MeldeZa.Wpf
             var want = new List<FileItem>(hit);
             if (additive)
             {
-                var existing = _gridView ? (IList)TileList.SelectedItems : (IList)FileListView.SelectedItems;
+                var existing = _gridView ? TileList.SelectedItems : FileListView.SelectedItems;
                 foreach (var o in existing)
                 {
                     var fi = o as FileItem;
