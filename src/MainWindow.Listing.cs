@@ -58,7 +58,7 @@ namespace MeldeZa.Wpf
                         ModifiedText = timeText.Length > 0 ? timeText : "—",
                         TypeText = Lang.T("Type.Folder", "文件夹"),
                         Size = 0,
-                        Time = ParseTime(FirstNonEmptyDate(d, "date_added", "dateAdded", "date_updated", "dateUpdated")),
+                        Time = ParseTime(timeText),
                         IconText = "D",
                         FolderMain = FolderIcons.Main(FolderIcons.Style),
                         FolderFlap = FolderIcons.Flap(FolderIcons.Style),
@@ -642,8 +642,7 @@ namespace MeldeZa.Wpf
                     bool share = _listingType == "myshare";
                     if (t == "image")
                     {
-                        var s2 = SelectedItems();
-                        var f = s2.Count == 1 ? s2[0] : null;
+                        var f = sel.Count == 1 ? sel[0] : null;
                         // Image viewing and online play need exactly one selected non-folder item,
                         // outside trash and outside myshare.
                         bool imgOk = f != null && !f.IsDir && f.IsImage && !_inTrash && !share;
@@ -651,8 +650,7 @@ namespace MeldeZa.Wpf
                     }
                     else if (t == "video")
                     {
-                        var s2 = SelectedItems();
-                        var f = s2.Count == 1 ? s2[0] : null;
+                        var f = sel.Count == 1 ? sel[0] : null;
                         bool vidOk = f != null && !f.IsDir && Player.IsVideo(f.Name) && !_inTrash && !share;
                         mi.Visibility = vidOk ? Visibility.Visible : Visibility.Collapsed;
                     }
@@ -784,9 +782,8 @@ namespace MeldeZa.Wpf
             // Any folder in the selection sends the whole selection to the recursive batch
             // download.
             if (items.Exists(delegate (FileItem f) { return f.IsDir; })) { SelDownload_Click(sender, e); return; }
-            var files = items;
             // A single file goes through Download rather than the queue path below.
-            if (files.Count == 1) { Download(files[0]); return; }
+            if (items.Count == 1) { Download(items[0]); return; }
             string dir;
             if (HasDefaultDir()) { dir = Cfg.DownloadDir; }
             else
@@ -800,13 +797,13 @@ namespace MeldeZa.Wpf
                 if (string.IsNullOrEmpty(dir) || !System.IO.Directory.Exists(dir)) return;
                 Cfg.RememberDownloadDir(dir);
             }
-            foreach (var f in files)
+            foreach (var f in items)
             {
                 string savePath = System.IO.Path.Combine(dir, SafeName(f.Name));
                 _transfers.AddDownload(f.Id, f.Name, savePath);
             }
             OpenTransferPanel();
-            SetStatus(Lang.T("M.QueuedDownload", "已加入下载队列：") + files.Count + " 个文件");
+            SetStatus(Lang.T("M.QueuedDownload", "已加入下载队列：") + items.Count + " 个文件");
         }
 
         private static bool HasDefaultDir()
