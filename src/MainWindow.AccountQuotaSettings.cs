@@ -90,7 +90,7 @@ namespace MeldeZa.Wpf
 
         #endregion
 
-        #region 横幅公告
+        #region 列表签名 / 滚动容器
 
 
         private static string Sig(string raw)
@@ -121,7 +121,7 @@ namespace MeldeZa.Wpf
 
         #endregion
 
-        #region 套餐上传等级
+        #region 到期时间
 
         /// <summary>把到期时间写成人话：“剩余 123 天” / “今天到期” / “已过期 7 天”。</summary>
         private static string FormatExpiry(string raw)

@@ -6,7 +6,7 @@ using System.Windows;
 
 namespace MeldeZa.Wpf;
 
-/// <summary>MainWindow · 启动参数处理 / 自动同步</summary>
+/// <summary>MainWindow · 自动同步通知</summary>
 public partial class MainWindow
     {
         private bool _autoSyncNotifyAttached;

@@ -268,7 +268,7 @@ namespace MeldeZa.Wpf
         // ================= 系统托盘 =================
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // 需求：Close / Alt+F4 / 任务栏「关闭窗口」一律退让为「隐藏到托盘」，退出必须显式。
+            // Close / Alt+F4 / 任务栏「关闭窗口」一律退让为「隐藏到托盘」，退出必须显式。
             SaveWindowState();
             SaveColumnWidths();
             if (_exiting) return; // 托盘「退出」触发的 Application.Current.Shutdown 会到这里，直接放行真正退出

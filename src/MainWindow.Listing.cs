@@ -269,7 +269,7 @@ namespace MeldeZa.Wpf
             TotalCountText.Text = n > 0 ? string.Format(Lang.T("SS.Items", "共 {0} 项"), n) : "";
         }
 
-        // ======================== 布局 & 折叠栏 ========================
+        // ======================== 空状态 & 忙碌遮罩 ========================
         private void UpdateEmptyState()
         {
             // The raw search text is used even in the search listing, where ApplyFilter ignores
