@@ -554,9 +554,9 @@ namespace MeldeZa.Wpf
             else
             {
                 // 睡眠 / 关机：先弹一个窗等确认（万一点错了）
-                string act1 = act == "shutdown" ? "关机" : "睡眠";
+                string actionName = act == "shutdown" ? "关机" : "睡眠";
                 var r = System.Windows.MessageBox.Show(
-                    Lang.T("D.AllDoneAsk", "全部任务已完成，是否立即") + act1 + "？\n\n（10 秒内可点「否」取消）",
+                    Lang.T("D.AllDoneAsk", "全部任务已完成，是否立即") + actionName + "？\n\n（10 秒内可点「否」取消）",
                     "全部完成", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
                 if (r != System.Windows.MessageBoxResult.Yes) return;
                 try
@@ -779,7 +779,7 @@ namespace MeldeZa.Wpf
         }
 
         // ====== 批量删除 ======
-        private async void SelDelete_Click(object sender, RoutedEventArgs e)
+        private async void TransferDeleteSelected_Click(object sender, RoutedEventArgs e)
         {
             var items = new List<TransferItem>();
             foreach (var x in TransferList.SelectedItems)

@@ -242,8 +242,8 @@ namespace MeldeZa.Wpf
             {
                 // Each file share is cancelled by its share id; the files count only when all of
                 // them went through.
-                bool cr = await Task.Run(() => files.All(f => _api.ShareDelete(f.Id).Success));
-                if (cr) cancelledFile = files.Count;
+                bool allCancelled = await Task.Run(() => files.All(f => _api.ShareDelete(f.Id).Success));
+                if (allCancelled) cancelledFile = files.Count;
             }
             int total = cancelledFolder + cancelledFile;
             SetStatus(Lang.T("M.ShareCancelled", "分享已取消"));
@@ -744,15 +744,15 @@ namespace MeldeZa.Wpf
             FilterRunning.Content = Lang.T("Tr.FilterRunning", "进行中") + " " + runningCount;
             FilterPaused.Content = Lang.T("Tr.FilterPaused", "已暂停") + " " + pausedCount;
             FilterFailed.Content = Lang.T("Tr.FilterFailed", "失败") + " " + failedCount;
-            Apply(FilterAll, _transferFilter == "all");
-            Apply(FilterRunning, _transferFilter == "running");
-            Apply(FilterPaused, _transferFilter == "paused");
-            Apply(FilterFailed, _transferFilter == "failed");
+            ApplyChipStyle(FilterAll, _transferFilter == "all");
+            ApplyChipStyle(FilterRunning, _transferFilter == "running");
+            ApplyChipStyle(FilterPaused, _transferFilter == "paused");
+            ApplyChipStyle(FilterFailed, _transferFilter == "failed");
             // 失败芯片在没有失败任务时半透明灰掉，提示"这个筛选暂时没用"
             if (FilterFailed != null) FilterFailed.Opacity = failedCount > 0 ? 1.0 : 0.5;
         }
 
-        private void Apply(Button chip, bool active)
+        private void ApplyChipStyle(Button chip, bool active)
         {
             if (chip == null) return;
             chip.Style = (Style)FindResource(active ? "TransferTabActive" : "TransferTab");

@@ -48,7 +48,7 @@ public partial class MainWindow
                     ShowToast(Lang.T("M.MovedN", "已移动 ") + items.Count + " 项");
                     return true;
                 }
-                catch (Exception syx) { Log.Write("demo move failed: " + syx.Message); }
+                catch (Exception ex) { Log.Write("demo move failed: " + ex.Message); }
             }
             SetStatus(Lang.T("M.Moving", "正在移动 ") + items.Count + " 项...");
             try
@@ -102,7 +102,7 @@ public partial class MainWindow
                 });
                 SetStatus(Lang.T("M.CopiedN", "已复制 ") + items.Count + " 个文件"); ShowToast(Lang.T("M.CopiedN", "已复制 ") + items.Count + " 个文件"); LoadView();
             }
-            catch (Exception syx) { SetStatus(Lang.T("E.Copy", "复制失败：") + syx.Message); MessageBox.Show(syx.Message, "复制失败"); }
+            catch (Exception ex) { SetStatus(Lang.T("E.Copy", "复制失败：") + ex.Message); MessageBox.Show(ex.Message, "复制失败"); }
         }
 
         private async void ShareCancel_Click(object sender, RoutedEventArgs e)

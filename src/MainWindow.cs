@@ -102,7 +102,7 @@ namespace MeldeZa.Wpf
             if (_demo) { AccountText.Text = "演示账号"; Title = Lang.T("App.Title", "飘雪网盘") + " [DEMO]"; }
             _folderStyleApplied = Cfg.FolderStyle;
             _transfers = new TransferManager(_api, Dispatcher);
-            _statusTimer.Tick += (s9, e9) => FlushStatus();
+            _statusTimer.Tick += (s, e) => FlushStatus();
             // Runs on every language change. Each step has its own try so that one failing refresh
             // cannot stop the remaining labels from updating.
             Action relabel = () => Dispatcher.BeginInvoke(new Action(() =>
