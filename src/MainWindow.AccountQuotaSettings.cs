@@ -358,7 +358,7 @@ namespace MeldeZa.Wpf
                     return System.Windows.MessageBox.Show(q, Lang.T("Space.Title", "空间不足"), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Yes;
                 }
                 if (needBytes <= left) return true;
-                q = string.Format(Lang.T("Space.NotEnoughTitle", "网盘空间不足")) + br + string.Format(Lang.T("Space.RemainLine", "剩余：{0}"), Human(left)) + br + string.Format(Lang.T("Space.NeedLine", "本次需要：{0}"), Human(needBytes)) + br + br + Lang.T("Space.AskContinue", "清理网盘或升级套餐后再试，仍要继续吗？");
+                q = Lang.T("Space.NotEnoughTitle", "网盘空间不足") + br + string.Format(Lang.T("Space.RemainLine", "剩余：{0}"), Human(left)) + br + string.Format(Lang.T("Space.NeedLine", "本次需要：{0}"), Human(needBytes)) + br + br + Lang.T("Space.AskContinue", "清理网盘或升级套餐后再试，仍要继续吗？");
                 return System.Windows.MessageBox.Show(q, Lang.T("Space.Title", "空间不足"), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Yes;
             }
             catch { return true; }
